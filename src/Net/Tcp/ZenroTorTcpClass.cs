@@ -356,6 +356,7 @@ namespace LanriZo.Net.Tcp
                    
                }
                OnReceive(this, allbytes);
+               Recv_New_Head();
 
            }
            catch
