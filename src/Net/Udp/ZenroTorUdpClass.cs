@@ -175,7 +175,7 @@ namespace LanriZo.Net.Udp
             {
                 return;
             }
-            _UdpClient.JoinMulticastGroup(ipadd, 1000);
+            _UdpClient.JoinMulticastGroup(ipadd, 255);
         }
         /// <summary>
         /// 开始接受数据
@@ -214,7 +214,7 @@ namespace LanriZo.Net.Udp
             int ErrorNum = 0;
             bool finish = true;
             byte[] SendByte = null;
-            while (SendDataQueueList.Count > 0)
+            while (SendDataQueueList.Count > 0 || SendByte != null)
             {                
                 if (SendByte == null)
                 {
@@ -624,7 +624,7 @@ namespace LanriZo.Net.Udp
                 Sitem.Id = ssic.Id;
                 Sitem.DataType = 4;
                 byte[] send = ObjectConvert.ObjectToBytes(Sitem);
-                _UdpClient.BeginSend(send, send.Length, ipend, new AsyncCallback(CreateChannel_Send_Callback), null);
+                _UdpClient.BeginSend(send, send.Length, ipend, new AsyncCallback(CreateChannel_Call_Callback), null);
             }
             catch
             {

@@ -384,7 +384,7 @@ namespace LanriZo.Net.Udp
             bool IsFinish = true;
             byte[] tempSendByte = null;
             int tempSendCount = 0;
-            while (SendDataList.Count > 0)
+            while (SendDataList.Count > 0 || tempSendByte != null)
             {
                 if (tempSendByte == null)
                 {
