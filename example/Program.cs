@@ -4,6 +4,7 @@ using System.Net;
 using System.Text;
 using System.Threading;
 using LanriZo;
+using LanriZo.Data;
 using LanriZo.Drawing;
 using LanriZo.Net.Tcp;
 using LanriZo.Net.Udp;
@@ -12,7 +13,7 @@ using LanriZo.Net.Udp;
 class Program
 {
     [STAThread]
-    static void Main()
+    static void Main(string[] args)
     {
         // Tools
         byte[] text = Encoding.UTF8.GetBytes(new string('x', 1000));
@@ -60,5 +61,18 @@ class Program
         a.SendData(data, new IPEndPoint(IPAddress.Loopback, b2.Port));
         joined.WaitOne(5000);
         a.CloseProt(); b2.CloseProt();
+
+        // SQL Server round trip, when a connection string is given (example/run.sh starts the stand-in)
+        if (args.Length > 0)
+        {
+            SqlDBb db = new SqlDBb(args[0]);
+            db.ModifyDataBase("create table fruit (id integer primary key, name nvarchar(20))");
+            db.InsertData("fruit", new[] { "id", "name" }, new object[] { 1, "apple" });
+            db.InsertData("fruit", new[] { "id", "name" }, new object[] { 2, "pear" });
+            db.ModifyData("fruit", "id=", "2", new[] { "name" }, new object[] { "plum" });
+            foreach (System.Data.DataRow r in db.DTList("select id, name from fruit order by id").Rows)
+                Console.WriteLine("sql row: " + r["id"] + " " + r["name"]);
+            Console.WriteLine("sql count: " + db.GetDataTableCount("fruit"));
+        }
     }
 }
