@@ -100,3 +100,71 @@ namespace LanriZo.Sound
         }
     }
 }
+
+namespace LanriZo.Sound
+{
+    /// <summary>
+    /// 设备缓冲区队列：设备回调置位用完的缓冲区，工作线程按顺序把它们交给处理委托
+    /// </summary>
+    internal class WaveQueue : IDisposable
+    {
+        public readonly WaveBuffer[] Buffers;
+        public readonly WaveNative.WaveDelegate Callback;
+        private readonly int m_DoneMessage;
+        private readonly Action<WaveBuffer> m_Process;
+        private readonly System.Threading.Thread m_Thread;
+        private volatile bool m_Finished;
+
+        public WaveQueue(int bufferSize, int bufferCount, int doneMessage, Action<WaveBuffer> process)
+        {
+            m_DoneMessage = doneMessage;
+            m_Process = process;
+            Callback = new WaveNative.WaveDelegate(WaveProc);
+            Buffers = new WaveBuffer[bufferCount];
+            for (int i = 0; i < bufferCount; i++) Buffers[i] = new WaveBuffer(bufferSize);
+            m_Thread = new System.Threading.Thread(ThreadProc);
+            m_Thread.IsBackground = true;
+        }
+
+        public void Start()
+        {
+            m_Thread.Start();
+        }
+
+        private void WaveProc(IntPtr hdrvr, int uMsg, IntPtr dwUser, IntPtr wavhdr, IntPtr dwParam2)
+        {
+            if (uMsg != m_DoneMessage) return;
+            foreach (WaveBuffer b in Buffers)
+            {
+                if (b.Header == wavhdr) { b.Done.Set(); return; }
+            }
+        }
+
+        private void ThreadProc()
+        {
+            for (int i = 0; !m_Finished; i = (i + 1) % Buffers.Length)
+            {
+                WaveBuffer b = Buffers[i];
+                while (!b.Done.WaitOne(100)) { if (m_Finished) return; }
+                if (m_Finished) return;
+                m_Process(b);
+            }
+        }
+
+        /// <summary>
+        /// 停止工作线程；已停止过则返回false
+        /// </summary>
+        public bool Stop()
+        {
+            if (m_Finished) return false;
+            m_Finished = true;
+            m_Thread.Join();
+            return true;
+        }
+
+        public void Dispose()
+        {
+            foreach (WaveBuffer b in Buffers) b.Dispose();
+        }
+    }
+}
