@@ -117,9 +117,18 @@ namespace LanriZo.Tests
             Assert.Equal(data, got[0]);
             Assert.Equal(pro.SendByte, got[1]);
 
+            // A last packet that is not acknowledged at first is sent again.
+            ZenroTorUdpClass late = new ZenroTorUdpClass();
+            late.OpenPort();
+            late.OnRecvData += (s, d) => { lock (got) got.Add(d.DataByte); };
+            ThreadPool.QueueUserWorkItem(o => { Thread.Sleep(1500); late.Start(); });
+            sender.SendData(Data(10), new IPEndPoint(IPAddress.Loopback, late.Port));
+            Assert.Equal("finish", results[2]);
+            late.CloseProt();
+
             receiver.CloseProt();
             sender.SendData(Data(10), to);
-            Assert.Equal("error", results[2]);
+            Assert.Equal("error", results[3]);
             sender.CloseProt();
         }
 
@@ -145,6 +154,12 @@ namespace LanriZo.Tests
 
             sender.SendData(data, new IPEndPoint(IPAddress.Loopback, ZenroTorNetTools.GetNetNullPort()));
             Assert.Equal(new[] { "finish", "error" }, results);
+
+            // A last packet that is not acknowledged at first is sent again.
+            ZenroTorUdpClient late = new ZenroTorUdpClient();
+            ThreadPool.QueueUserWorkItem(o => { Thread.Sleep(2000); late.StartService(); });
+            sender.SendData(Data(10), new IPEndPoint(IPAddress.Loopback, late.Port));
+            Assert.Equal(new[] { "finish", "error", "finish" }, results);
         }
 
         [Fact]
