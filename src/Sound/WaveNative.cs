@@ -99,10 +99,7 @@ namespace LanriZo.Sound
             Done.Close();
         }
     }
-}
 
-namespace LanriZo.Sound
-{
     /// <summary>
     /// 设备缓冲区队列：设备回调置位用完的缓冲区，工作线程按顺序把它们交给处理委托
     /// </summary>

@@ -44,6 +44,8 @@ class TdsWriter
     public void BVarChar(string s) { U8(s.Length); Bytes(Encoding.Unicode.GetBytes(s)); }
     public void UsVarChar(string s) { U16(s.Length); Bytes(Encoding.Unicode.GetBytes(s)); }
     public byte[] ToArray() { return Buffer.ToArray(); }
+    /// <summary>Writes a token whose body starts with its 16-bit length.</summary>
+    public void Token(int token, TdsWriter body) { U8(token); U16((int)body.Buffer.Length); Bytes(body.ToArray()); }
 }
 
 class SqlError : Exception
@@ -187,11 +189,11 @@ class Session
         EnvChange(w, 1, "master", "");
         TdsWriter c = new TdsWriter();
         c.U8(7); c.U8(Collation.Length); c.Bytes(Collation); c.U8(0);
-        w.U8(0xE3); w.U16((int)c.Buffer.Length); w.Bytes(c.ToArray());
+        w.Token(0xE3, c);
         EnvChange(w, 4, "4096", "4096");
         TdsWriter a = new TdsWriter();
         a.U8(1); a.Bytes(new byte[] { 0x74, 0, 0, 4 }); a.BVarChar("SqlServerStub"); a.Bytes(new byte[] { 16, 0, 0, 0 });
-        w.U8(0xAD); w.U16((int)a.Buffer.Length); w.Bytes(a.ToArray());
+        w.Token(0xAD, a);
         Done(w, 0xFD, 0, 0);
     }
 
@@ -199,7 +201,7 @@ class Session
     {
         TdsWriter e = new TdsWriter();
         e.U8(kind); e.BVarChar(now); e.BVarChar(old);
-        w.U8(0xE3); w.U16((int)e.Buffer.Length); w.Bytes(e.ToArray());
+        w.Token(0xE3, e);
     }
 
     // ---- transactions ----
@@ -225,7 +227,7 @@ class Session
             e.U8(request == 7 ? 9 : 10); e.U8(0); e.U8(8); e.Bytes(id);
         }
         else throw new SqlError(50000, "Transaction request " + request + " is not supported by this stand-in");
-        w.U8(0xE3); w.U16((int)e.Buffer.Length); w.Bytes(e.ToArray());
+        w.Token(0xE3, e);
         Done(w, 0xFD, 0, 0);
     }
 
@@ -412,7 +414,7 @@ class Session
             foreach (Column c in cols) if (!string.IsNullOrEmpty(c.Table) && !tables.Contains(c.Table)) tables.Add(c.Table);
             TdsWriter t = new TdsWriter();
             foreach (string name in tables) { t.U8(1); t.UsVarChar(name); }
-            w.U8(0xA4); w.U16((int)t.Buffer.Length); w.Bytes(t.ToArray());
+            w.Token(0xA4, t);
             TdsWriter ci = new TdsWriter();
             for (int i = 0; i < cols.Count; i++)
             {
@@ -423,7 +425,7 @@ class Session
                 ci.U8((c.Key ? 0x08 : 0) | (table == 0 ? 0x04 : 0) | (renamed ? 0x20 : 0));
                 if (renamed) ci.BVarChar(c.BaseName);
             }
-            w.U8(0xA5); w.U16((int)ci.Buffer.Length); w.Bytes(ci.ToArray());
+            w.Token(0xA5, ci);
         }
         foreach (object[] row in rows)
         {
@@ -465,6 +467,6 @@ class Session
         TdsWriter e = new TdsWriter();
         e.I32(number); e.U8(1); e.U8(16);
         e.UsVarChar(message); e.BVarChar("SqlServerStub"); e.BVarChar(""); e.I32(1);
-        w.U8(0xAA); w.U16((int)e.Buffer.Length); w.Bytes(e.ToArray());
+        w.Token(0xAA, e);
     }
 }
