@@ -76,6 +76,34 @@ namespace LanriZo.Tests
         }
 
         [Fact]
+        public void ServerReadsLongAndEmptyMessagesAndDropsANegativeLength()
+        {
+            int port = ZenroTorNetTools.GetNetNullPort();
+            ZenroTorTcpServerClass server = new ZenroTorTcpServerClass(port);
+            List<byte[]> got = new List<byte[]>();
+            bool closed = false;
+            server.OnReceive += (s, d) => { lock (got) got.Add(d); };
+            server.OnConnectClose += (s, e) => closed = true;
+            Assert.True(server.StartService());
+            System.Net.Sockets.Socket raw = new System.Net.Sockets.Socket(System.Net.Sockets.SocketType.Stream, System.Net.Sockets.ProtocolType.Tcp);
+            raw.Connect(IPAddress.Loopback, port);
+            byte[] message = Data(10000);
+            raw.Send(BitConverter.GetBytes(message.Length));
+            raw.Send(message);
+            raw.Send(BitConverter.GetBytes(0));
+            Wait(() => got.Count == 2);
+            Assert.Equal(message, got[0]);
+            Assert.Empty(got[1]);
+
+            raw.Send(BitConverter.GetBytes(-1));
+            Wait(() => closed);
+            Assert.True(closed);
+            Assert.Empty(server.ClientList);
+            raw.Close();
+            server.CloseService();
+        }
+
+        [Fact]
         public void ClientCannotConnectWhereNoServerListens()
         {
             ZenroTorTcpClientClass c = new ZenroTorTcpClientClass();

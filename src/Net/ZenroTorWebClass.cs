@@ -50,7 +50,10 @@ namespace LanriZo.Net
                     request.Method = "post";
                     byte[] postdatabyte = encoding.GetBytes(strPostdata);
                     request.ContentLength = postdatabyte.Length;
-                    request.GetRequestStream().Write(postdatabyte, 0, postdatabyte.Length);
+                    using (Stream rs = request.GetRequestStream())
+                    {
+                        rs.Write(postdatabyte, 0, postdatabyte.Length);
+                    }
                 }
                 else
                 {

@@ -290,6 +290,7 @@ namespace LanriZo.Net.Tcp.Client
             {
                 if (_Skt.Connected == false)
                 {
+                    Close();
                     onConnectClose.Invoke(this, new EventArgs());
                     return;
                 }
@@ -300,6 +301,7 @@ namespace LanriZo.Net.Tcp.Client
             catch (Exception e)
             {
                 NetError(e);
+                Close();
                 onConnectClose.Invoke(this, new EventArgs());
             }
         }
@@ -341,6 +343,12 @@ namespace LanriZo.Net.Tcp.Client
                     onConnectClose.Invoke(this, new EventArgs());
                     return;
                 }
+                if (datalength == 0)
+                {
+                    OnReceive_fun(new byte[0]);
+                    Recv_Head();
+                    return;
+                }
 
                 detail_Length = datalength;
                 detail_byte = new byte[Math.Min(datalength, detail_InitialBufferSize)];
@@ -367,6 +375,7 @@ namespace LanriZo.Net.Tcp.Client
             catch (Exception e)
             {
                 NetError(e);
+                Close();
                 onConnectClose.Invoke(this, new EventArgs());
             }
         }

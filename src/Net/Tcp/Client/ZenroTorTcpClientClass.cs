@@ -264,6 +264,7 @@ namespace LanriZo.Net.Tcp.Client
             {
                 if (_Skt.Connected == false)
                 {
+                    Close();
                     _OnConnectClose(this, new EventArgs());//触发连接已经关闭事件
                     return;
                 }
@@ -275,6 +276,7 @@ namespace LanriZo.Net.Tcp.Client
             catch (Exception e)
             {
                 NetError(e);//触发网络合理错误事件
+                Close();
                 _OnConnectClose(this, new EventArgs());
             }
 
@@ -321,6 +323,12 @@ namespace LanriZo.Net.Tcp.Client
                     _OnConnectClose(this, new EventArgs());
                     return;
                 }
+                if (dataLength == 0)
+                {
+                    OnReceive_fun(new byte[0]);
+                    Recv_Head();
+                    return;
+                }
 
                 //缓冲区随实际接收到的数据逐步增大，直到达到头部指定的长度
                 detail_length = dataLength;
@@ -362,7 +370,7 @@ namespace LanriZo.Net.Tcp.Client
             catch (Exception e)
             {
                 NetError(e);//网络合理错误触发
-
+                Close();
                 _OnConnectClose(this, new EventArgs());
             }
         }
@@ -530,7 +538,8 @@ namespace LanriZo.Net.Tcp.Client
             {
                 if (_Skt != null)
                 {
-                    _Skt.Disconnect(false);
+                    try { _Skt.Disconnect(false); }
+                    catch { }
                     _Skt.Close();
                 }
             }

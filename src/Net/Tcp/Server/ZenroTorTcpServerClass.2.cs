@@ -221,10 +221,10 @@ namespace LanriZo.Net.Tcp.Server
 
                 client.PSocket.IOControl(System.Net.Sockets.IOControlCode.KeepAliveValues, inOptionValues, null);
 
-                client.Start();
                 client.OnReceive += new ZenroTorTcpServerClientItemClass.OnReceiveEventArgsHandler(sstc_OnReceive);
                 client.OnNetError += new ZenroTorTcpServerClientItemClass.OnNetErrorEventArgsHandler(sstc_OnNetError);
                 client.OnConnectClose += new ZenroTorTcpServerClientItemClass.OnConnectCloseEventArgsHandler(sstc_OnConnectClose);
+                client.Start();
                 //通知连接上了
                 onConnected(client, client.PSocket.Connected);
             }

@@ -225,10 +225,10 @@ namespace LanriZo.Net.Tcp.Server
                 }
                 catch { }
 
-                sstc.Start();
                 sstc.OnReceive += new ZenroTorTcpServerClientItemClass.OnReceiveEventArgsHandler(sstc_OnReceive);
                 sstc.OnNetError += new ZenroTorTcpServerClientItemClass.OnNetErrorEventArgsHandler(sstc_OnNetError);
                 sstc.OnConnectClose += new ZenroTorTcpServerClientItemClass.OnConnectCloseEventArgsHandler(sstc_OnConnectClose);
+                sstc.Start();
                 _OnConnected(sstc, sstc.PSocket.Connected);
             }
             catch { WaitConnect(); }
@@ -393,7 +393,7 @@ namespace LanriZo.Net.Tcp.Server
                 }
                 while (tempq.Count > 0)
                 {
-                    tempq.Dequeue().PSocket.Disconnect(false);
+                    tempq.Dequeue().Close();
                 }
             }
             catch { }

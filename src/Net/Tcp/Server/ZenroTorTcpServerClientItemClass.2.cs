@@ -24,6 +24,8 @@ public class ZenroTorTcpServerClientItemClass
     int head_RecvLength;  //已接收头部的长度
     byte[] detail_byte;  //内容
     int detail_RecvLength;  //已接收内容的长度
+    int detail_length;  //头部指定的内容长度
+    const int detail_InitLength = 4096;  //内容缓冲区的初始长度
     int errornum;  //错误连接次数
 
 #endregion
@@ -139,6 +141,7 @@ public class ZenroTorTcpServerClientItemClass
     {
         try {
             if (PSocket.Connected == false) {
+                Close();
                 _onConnectClose.Invoke(this, new EventArgs());
                 return;
             }
@@ -148,6 +151,7 @@ public class ZenroTorTcpServerClientItemClass
         }
         catch (Exception ex) {
             NetError(ex);
+            Close();
             _onConnectClose.Invoke(this, new EventArgs());
         }
     }
@@ -181,7 +185,19 @@ public class ZenroTorTcpServerClientItemClass
             detail_RecvLength = 0;
             int databyte = BitConverter.ToInt32(head_byte, 0);
             Array.Clear(head_byte, 0, head_byte.Length);
-            detail_byte = new byte[databyte];
+            if (databyte < 0) {
+                Close();
+                _onConnectClose.Invoke(this, new EventArgs());
+                return;
+            }
+            if (databyte == 0) {
+                OnReceive_fun(new byte[0]);
+                this.Recv_Head();
+                return;
+            }
+            //缓冲区随实际接收到的数据逐步增大，直到达到头部指定的长度
+            detail_length = databyte;
+            detail_byte = new byte[Math.Min(databyte, detail_InitLength)];
             Recv_Detail();
         }
         catch (Exception ex) {
@@ -194,10 +210,14 @@ public class ZenroTorTcpServerClientItemClass
     private void Recv_Detail()
     {
         try {
+            if (detail_RecvLength == detail_byte.Length && detail_RecvLength < detail_length) {
+                Array.Resize(ref detail_byte, (int)Math.Min((long)detail_length, (long)detail_byte.Length * 2));
+            }
             PSocket.BeginReceive(detail_byte, detail_RecvLength, detail_byte.Length - detail_RecvLength, SocketFlags.None, Recv_Detail_Callback, null);
         }
         catch (Exception ex) {
             NetError(ex);
+            Close();
             _onConnectClose.Invoke(this, new EventArgs());
         }
     }
@@ -221,7 +241,7 @@ public class ZenroTorTcpServerClientItemClass
             else {
                 errornum = 0;
             }
-            if (detail_RecvLength < detail_byte.Length) {
+            if (detail_RecvLength < detail_length) {
                 Recv_Detail();
                 return;
             }

@@ -165,6 +165,11 @@ namespace LanriZo.Net.Tcp.Server
         /// </summary>
         private int detail_RecvLength = 0;
         /// <summary>
+        /// 头部指定的数据体长度
+        /// </summary>
+        private int detail_length = 0;
+        private const int detail_InitLength = 4096;
+        /// <summary>
         /// 接收头
         /// </summary>
         private void Recv_Head()
@@ -173,6 +178,7 @@ namespace LanriZo.Net.Tcp.Server
             {
                 if (!PSocket.Connected)
                 {
+                    Close();
                     //中断连接
                     OnConnectCloseEventArgs(this, new EventArgs());
                     return;
@@ -186,6 +192,7 @@ namespace LanriZo.Net.Tcp.Server
             {
                 ////错误
                 NetError(ex);
+                Close();
                 //中断连接
                 OnConnectCloseEventArgs(this, new EventArgs());
             }
@@ -231,7 +238,22 @@ namespace LanriZo.Net.Tcp.Server
                 int lenght = BitConverter.ToInt32(this.head_byte, 0);
                 Array.Clear(this.head_byte, 0, this.head_byte.Length);
 
-                this.detail_byte = new byte[lenght];
+                if (lenght < 0)
+                {
+                    Close();
+                    //中断连接
+                    OnConnectCloseEventArgs(this, new EventArgs());
+                    return;
+                }
+                if (lenght == 0)
+                {
+                    OnReceive_fun(new byte[0]);
+                    Recv_Head();
+                    return;
+                }
+                //缓冲区随实际接收到的数据逐步增大，直到达到头部指定的长度
+                this.detail_length = lenght;
+                this.detail_byte = new byte[Math.Min(lenght, detail_InitLength)];
                 Recv_Detail();
             }
             catch (Exception ex)
@@ -248,12 +270,17 @@ namespace LanriZo.Net.Tcp.Server
         {
             try
             {
+                if (detail_RecvLength == detail_byte.Length && detail_RecvLength < detail_length)
+                {
+                    Array.Resize(ref detail_byte, (int)Math.Min((long)detail_length, (long)detail_byte.Length * 2));
+                }
                 PSocket.BeginReceive(this.detail_byte, this.detail_RecvLength, this.detail_byte.Length - this.detail_RecvLength, SocketFlags.None, new AsyncCallback(Recv_Detail_Callback), null);
             }
             catch (Exception ex)
             {
                 //错误
                 NetError(ex);
+                Close();
                 //中断连接
                 OnConnectCloseEventArgs(this, new EventArgs());
             }
@@ -288,7 +315,7 @@ namespace LanriZo.Net.Tcp.Server
                 }
 
                 //---检查结构数据体字节数是否足够
-                if (detail_RecvLength < detail_byte.Length)
+                if (detail_RecvLength < detail_length)
                 {
                     Recv_Detail();
                     return;
@@ -395,7 +422,8 @@ namespace LanriZo.Net.Tcp.Server
             {
                 if (PSocket != null)
                 {
-                    PSocket.Disconnect(false);
+                    try { PSocket.Disconnect(false); }
+                    catch { }
                     PSocket.Close();
                 }
             }
