@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Runtime.Serialization;
 using System.Runtime.Serialization.Formatters.Binary;
 
 namespace LanriZo
@@ -29,6 +30,33 @@ namespace LanriZo
             using (MemoryStream ms = new MemoryStream(bytes))
             {
                 return new BinaryFormatter().Deserialize(ms);
+            }
+        }
+
+        /// <summary>
+        /// 将字节数组还原为指定类型的对象，数据中含有其他类型时抛出SerializationException
+        /// </summary>
+        public static object BytesToObject(byte[] bytes, Type type)
+        {
+            using (MemoryStream ms = new MemoryStream(bytes))
+            {
+                BinaryFormatter bf = new BinaryFormatter();
+                bf.Binder = new OneTypeBinder(type);
+                return bf.Deserialize(ms);
+            }
+        }
+
+        private class OneTypeBinder : SerializationBinder
+        {
+            private readonly Type _type;
+            public OneTypeBinder(Type type) { _type = type; }
+            public override Type BindToType(string assemblyName, string typeName)
+            {
+                if (typeName == _type.FullName && assemblyName == _type.Assembly.FullName)
+                {
+                    return _type;
+                }
+                throw new SerializationException(typeName);
             }
         }
     }

@@ -154,7 +154,15 @@ namespace LanriZo.Tests
             Assert.Equal("finish", results[2]);
             late.CloseProt();
 
+            // Only the packet type is read from the network, no other serialized object.
+            List<Exception> errors = new List<Exception>();
+            receiver.OnReceiveError += (s, e) => { lock (errors) errors.Add(e); };
+            SendForeignObject(receiver.Port);
+            Wait(() => errors.Count > 0);
+            Assert.IsType<System.Runtime.Serialization.SerializationException>(errors[0]);
+
             receiver.CloseProt();
+            Assert.False(receiver.Start());
             sender.SendData(Data(10), to);
             Assert.Equal("error", results[3]);
             sender.CloseProt();
@@ -173,12 +181,24 @@ namespace LanriZo.Tests
             sender.OnSendError += (s, d) => results.Add("error");
             Assert.False(sender.CreateChannel("bad ip", receiver.Port));
 
+            // The sender's own receive service runs while it sends and stays quiet afterwards.
+            List<Exception> errors = new List<Exception>();
+            sender.OnReceiveError += (s, e) => { lock (errors) errors.Add(e); };
+            receiver.OnReceiveError += (s, e) => { lock (errors) errors.Add(e); };
+            Assert.True(sender.StartService());
             sender.SendDataLength = 700;
             byte[] data = Data(2100);
             sender.SendData(data, new IPEndPoint(IPAddress.Loopback, receiver.Port));
             Wait(() => got != null);
             Assert.Equal(data, got.DataByte);
             Assert.Equal(new[] { "finish" }, results);
+            Thread.Sleep(2000);
+            Assert.Empty(errors);
+
+            // Only the packet type is read from the network, no other serialized object.
+            SendForeignObject(receiver.Port);
+            Wait(() => errors.Count > 0);
+            Assert.IsType<System.Runtime.Serialization.SerializationException>(errors[0]);
 
             sender.SendData(data, new IPEndPoint(IPAddress.Loopback, ZenroTorNetTools.GetNetNullPort()));
             Assert.Equal(new[] { "finish", "error" }, results);
@@ -227,6 +247,15 @@ namespace LanriZo.Tests
                 Assert.Equal("{\"Value\":\"ERROR\"}", ZenroTorWebClass.UploadFile(prefix + "up", file));
             }
             finally { listener.Close(); }
+        }
+
+        static void SendForeignObject(int port)
+        {
+            using (System.Net.Sockets.UdpClient u = new System.Net.Sockets.UdpClient())
+            {
+                byte[] b = ObjectConvert.ObjectToBytes(new Uri("http://localhost/"));
+                u.Send(b, b.Length, new IPEndPoint(IPAddress.Loopback, port));
+            }
         }
 
         internal static string Text(byte[] b) { return System.Text.Encoding.UTF8.GetString(b); }

@@ -98,7 +98,7 @@ namespace LanriZo.Net.Udp
                     }
                 }
             }
-            Thread.CurrentThread.Abort();
+            IsScanSend = false;
         }
 
         #region 错误通知

@@ -93,7 +93,7 @@ namespace LanriZo.Net.Udp
                     }
                 }
             }
-            Thread.CurrentThread.Abort();
+            IsScanSend = false;
         }
         #endregion
 

@@ -127,6 +127,9 @@ public class ZenroTorUdpClient
     private bool _IsOpenPort;
     //接收线程
     Thread RecvThread;
+    //接收线程运行时，发送方等待的到达提示及其来源
+    AutoResetEvent OkayEvent = new AutoResetEvent(false);
+    IPEndPoint OkayFrom;
     //接收到一个数据事件
     private OnRecvDataEventArgsHandler _onRecvData;
     //发送数据完成事件
@@ -345,7 +348,12 @@ public class ZenroTorUdpClient
             try {
                 IPEndPoint ipend = null;
                 byte[] recvbuffer = _UdpClient.Receive(ref ipend);
-                object o = ObjectConvert.BytesToObject(recvbuffer);
+                if (recvbuffer.Length == 1 && recvbuffer[0] == 1) {
+                    //发送数据时的到达提示，交给发送方
+                    if (ipend.Equals(OkayFrom)) OkayEvent.Set();
+                    continue;
+                }
+                object o = ObjectConvert.BytesToObject(recvbuffer, typeof(ZenroTorUdpDataItemClass));
                 if (!(o is ZenroTorUdpDataItemClass)) {
                     Exception ex = new Exception("Net Data Is Error!");
                     _onReceiveError(this, ex);
@@ -423,12 +431,11 @@ public class ZenroTorUdpClient
     //发送数据
     private void SendData_Fun(CysabexUdpSendData Sdi)
     {
-        //暂停接收线程
-        if (RecvThread != null) {
-            RecvThread.Suspend();
+        OkayFrom = Sdi.SendToIpendPoint;
+        //无接收线程时设置接收超时
+        if (RecvThread == null) {
+            _UdpClient.Client.ReceiveTimeout = 1500;
         }
-        //设置接收超时
-        _UdpClient.Client.ReceiveTimeout = 1500;
         //循环发送
         Queue<byte[]> listData = GetSendDataList(Sdi.SendByte);
         bool bFlag = true;
@@ -439,8 +446,17 @@ public class ZenroTorUdpClient
                 SendData = listData.Dequeue();
             }
             try {
+                OkayEvent.Reset();
                 _UdpClient.Send(SendData, SendData.Length, Sdi.SendToIpendPoint);
-                _UdpClient.Receive(ref Sdi.SendToIpendPoint);
+                if (RecvThread != null) {
+                    //到达提示由接收线程收下
+                    if (!OkayEvent.WaitOne(1500)) throw new TimeoutException();
+                }
+                else {
+                    IPEndPoint okayend = null;
+                    _UdpClient.Receive(ref okayend);
+                    if (!okayend.Equals(Sdi.SendToIpendPoint)) throw new Exception("Net Data Is Error!");
+                }
                 iErr = 0;
                 SendData = null;
                 bFlag = true;
@@ -454,10 +470,7 @@ public class ZenroTorUdpClient
                 break;
             }
         }
-        //启动接收线程
-        if (RecvThread != null) {
-            RecvThread.Resume();
-        }
+        _UdpClient.Client.ReceiveTimeout = 0;
         //发送数据失败
         if (!bFlag) {
             try {

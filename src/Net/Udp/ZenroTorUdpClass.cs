@@ -91,6 +91,7 @@ namespace LanriZo.Net.Udp
         /// <param name="SendTimeout">发送数据超时时间</param>
         public bool OpenPort(int port, int ReceiveTimeout, int SendTimeout)
         {
+            CloseProt();
             _UdpClient = ZenroTorNetTools.GetUdpClient(port);
             if (_UdpClient == null)
             {
@@ -118,6 +119,7 @@ namespace LanriZo.Net.Udp
             {
                 _UdpClient.Close();
             }
+            _IsOpenPort = false;
         }
         #endregion
         #region 事件
@@ -212,9 +214,9 @@ namespace LanriZo.Net.Udp
             ZenroTorUdpDataItemClass Sitem = new ZenroTorUdpDataItemClass();
            
             int ErrorNum = 0;
-            bool finish = true;
+            bool finish = SendDataQueueList != null;
             byte[] SendByte = null;
-            while (SendDataQueueList.Count > 0 || SendByte != null)
+            while (SendDataQueueList != null && (SendDataQueueList.Count > 0 || SendByte != null))
             {                
                 if (SendByte == null)
                 {
@@ -436,6 +438,7 @@ namespace LanriZo.Net.Udp
             }
             catch
             {
+                Plist = null;
             }
             return Plist;
         }
@@ -660,7 +663,7 @@ namespace LanriZo.Net.Udp
             {
                 IPEndPoint ipend = null;
                 byte[] SRecob = _UdpClient.EndReceive(iar, ref ipend);
-                object obj = ObjectConvert.BytesToObject(SRecob);
+                object obj = ObjectConvert.BytesToObject(SRecob, typeof(ZenroTorUdpDataItemClass));
                 if (obj is ZenroTorUdpDataItemClass)
                 {
                     ZenroTorUdpDataItemClass ss = (ZenroTorUdpDataItemClass)obj;
@@ -692,8 +695,15 @@ namespace LanriZo.Net.Udp
                   
                 }
             }
-            catch
+            catch (Exception ex)
             {
+                try
+                {
+                    OnReceiveError(this, ex);
+                }
+                catch
+                {
+                }
             }
             RecvData(null);
         }

@@ -120,6 +120,9 @@ namespace LanriZo.Net.Udp
 
         //接放队列的线程
         private Thread RecvThread;
+        //接收线程运行时，发送方等待的到达提示及其来源
+        private AutoResetEvent OkayEvent = new AutoResetEvent(false);
+        private IPEndPoint OkayFrom;
         /// <summary>
         /// 构造函数
         /// </summary>
@@ -275,7 +278,13 @@ namespace LanriZo.Net.Udp
                 {
                     IPEndPoint ipend = null;
                     byte[] temp_bytes = _UdpClient.Receive(ref ipend);//接收数据
-                    object StudiaUdpItem = ObjectConvert.BytesToObject(temp_bytes);//转换为StudiaUdp格式
+                    if (temp_bytes.Length == 1 && temp_bytes[0] == 1)
+                    {
+                        //发送数据时的到达提示，交给发送方
+                        if (ipend.Equals(OkayFrom)) OkayEvent.Set();
+                        continue;
+                    }
+                    object StudiaUdpItem = ObjectConvert.BytesToObject(temp_bytes, typeof(ZenroTorUdpDataItemClass));//转换为StudiaUdp格式
                     if (!(StudiaUdpItem is ZenroTorUdpDataItemClass))
                     {
                         ////数据格式不对
@@ -373,13 +382,11 @@ namespace LanriZo.Net.Udp
         /// <param name="Sdi">要发送的数据</param>
         private void SendData_Fun(CysabexUdpSendData Sdi)
         {
-            if (RecvThread != null)
+            OkayFrom = Sdi.SendToIpendPoint;
+            if (RecvThread == null)
             {
-                RecvThread.Suspend();
+                _UdpClient.Client.ReceiveTimeout = 1500;
             }
-
-
-            _UdpClient.Client.ReceiveTimeout = 1500;
             Queue<byte[]> SendDataList = GetSendDataList(Sdi.SendByte);
             bool IsFinish = true;
             byte[] tempSendByte = null;
@@ -393,8 +400,19 @@ namespace LanriZo.Net.Udp
 
                 try
                 {
+                    OkayEvent.Reset();
                     _UdpClient.Send(tempSendByte, tempSendByte.Length, Sdi.SendToIpendPoint);
-                    _UdpClient.Receive(ref Sdi.SendToIpendPoint);
+                    if (RecvThread != null)
+                    {
+                        //到达提示由接收线程收下
+                        if (!OkayEvent.WaitOne(1500)) throw new TimeoutException();
+                    }
+                    else
+                    {
+                        IPEndPoint okayend = null;
+                        _UdpClient.Receive(ref okayend);
+                        if (!okayend.Equals(Sdi.SendToIpendPoint)) throw new Exception("Net Data Is Error!");
+                    }
                     tempSendCount = 0;
                     tempSendByte = null;
                     IsFinish = true;
@@ -410,10 +428,7 @@ namespace LanriZo.Net.Udp
                     break;
                 }
             }
-            if (RecvThread != null)
-            {
-                RecvThread.Resume();
-            }
+            _UdpClient.Client.ReceiveTimeout = 0;
 
             if (!IsFinish)
             {
