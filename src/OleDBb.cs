@@ -39,12 +39,13 @@ namespace LanriZo
             {
                 Conn.Close();
                 Conn.Dispose();
-                System.IO.StreamReader so = new System.IO.StreamReader(FilePath);
-                // Only the first line of the file is used as the connection string, trimmed; an
-                // empty file makes ReadLine return null and this throws.
-                string TxT = so.ReadLine().Trim();
-                so.Close();
-                Conn = new OleDbConnection(TxT);
+                using (System.IO.StreamReader so = new System.IO.StreamReader(FilePath))
+                {
+                    // Only the first line of the file is used as the connection string, trimmed; an
+                    // empty file makes ReadLine return null and this throws.
+                    string TxT = so.ReadLine().Trim();
+                    Conn = new OleDbConnection(TxT);
+                }
             }
             catch (Exception ex)
             {
@@ -154,9 +155,9 @@ namespace LanriZo
             }
             catch (OleDbException ex)
             {
-                // Any OleDbException other than code 2627 maps to "2"; exceptions of other types
+                // Any OleDbException other than a constraint conflict (547) maps to "2"; exceptions of other types
                 // are not caught and leave the connection open.
-                if (ex.ErrorCode == 2627)
+                if (ex.Errors.Count > 0 && ex.Errors[0].NativeError == 547)
                 {
                     Cmd.DeleteCommand.Connection.Close();
                     return "1";//当该资料被资料库其他资料调用,产生约束, 请先删除资料库资料
@@ -222,11 +223,14 @@ namespace LanriZo
             }
             DbText = DbText + TText;
             Cmd.InsertCommand = new OleDbCommand(DbText, Conn);
-            // A parameter is added for every column, including those left out of the SQL text; OLE
-            // DB binds by position, so an excluded column shifts the values out of line.
+            // A parameter is added for every column in the SQL text, in the same order, since OLE
+            // DB binds by position.
             for (int i = 0; i < Trows.ItemArray.Length; i++)
             {
-                Cmd.InsertCommand.Parameters.Add(new OleDbParameter("@" + Trows.Table.Columns[i].Caption, Trows[i]));
+                if (i == Trows.ItemArray.Length - 1 || Trows.Table.Columns[i].Caption != PCS)
+                {
+                    Cmd.InsertCommand.Parameters.Add(new OleDbParameter("@" + Trows.Table.Columns[i].Caption, Trows[i]));
+                }
             }
             Cmd.InsertCommand.Connection.Open();
             try
@@ -235,7 +239,7 @@ namespace LanriZo
             }
             catch (OleDbException ex)
             {
-                if (ex.ErrorCode == 2627)
+                if (ex.Errors.Count > 0 && ex.Errors[0].NativeError == 2627)
                 {
                     Cmd.InsertCommand.Connection.Close();
                     return "1";//资料重复性报错(KEY值重叠)
@@ -283,13 +287,7 @@ namespace LanriZo
                 {
                     if (Trows.Table.Columns[i].Caption != GJText)
                     {
-                        DbText = DbText + Trows.Table.Columns[i].Caption + "= @" + Trows.Table.Columns[i].Caption;
-                        // The comma is added only before the second-to-last column, since the last
-                        // column adds its own leading comma.
-                        if (i < Trows.ItemArray.Length-2)
-                        {
-                            DbText = DbText + ",";
-                        }
+                        DbText = DbText + Trows.Table.Columns[i].Caption + "= @" + Trows.Table.Columns[i].Caption + ",";
                     }
 
                 }
@@ -297,16 +295,20 @@ namespace LanriZo
                 {
                     // The key column is looked up by name, so GJText must be a column of the row's
                     // table or this throws.
-                    DbText = DbText + "," + Trows.Table.Columns[i].Caption + "= @" + Trows.Table.Columns[i].Caption + " WHERE " + GJText + "=@" + Trows.Table.Columns[GJText].Caption;
+                    DbText = DbText + Trows.Table.Columns[i].Caption + "= @" + Trows.Table.Columns[i].Caption + " WHERE " + GJText + "=@" + Trows.Table.Columns[GJText].Caption;
                 }
             }
             Cmd.UpdateCommand = new OleDbCommand(DbText, Conn);
-            // Parameters follow column order while the SQL puts the key at the end, so with
-            // positional binding the key column should be the last one.
+            // Parameters follow the SQL text, the SET columns in order and then the key, since OLE
+            // DB binds by position.
             for (int i = 0; i < Trows.ItemArray.Length; i++)
             {
-                Cmd.UpdateCommand.Parameters.Add(new OleDbParameter("@" + Trows.Table.Columns[i].Caption, Trows[i]));
+                if (i == Trows.ItemArray.Length - 1 || Trows.Table.Columns[i].Caption != GJText)
+                {
+                    Cmd.UpdateCommand.Parameters.Add(new OleDbParameter("@" + Trows.Table.Columns[i].Caption, Trows[i]));
+                }
             }
+            Cmd.UpdateCommand.Parameters.Add(new OleDbParameter("@" + GJText, Trows[GJText]));
             Cmd.UpdateCommand.Connection.Open();
             try
             {
@@ -314,7 +316,7 @@ namespace LanriZo
             }
             catch (OleDbException ex)
             {
-                if (ex.ErrorCode == 2627)
+                if (ex.Errors.Count > 0 && ex.Errors[0].NativeError == 2627)
                 {
                     Cmd.UpdateCommand.Connection.Close();
                     return "1";

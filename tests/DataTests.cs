@@ -71,7 +71,7 @@ namespace LanriZo.Tests
             Assert.True(db.ModifyDataBase("update m set name='uno' where id=1"));
             Assert.False(db.ModifyDataBase("update m set name='none' where id=9"));
             Assert.True(db.ModifyDataBase("delete from m where id=@id", new[] { "id" }, new object[] { 2 }));
-            Assert.True(db.ModifyData("m", "id=", "1", new[] { "name", "score" }, new object[] { "first", 9.0 }));
+            Assert.True(db.ModifyData("m", "id", "1", new[] { "name", "score" }, new object[] { "first", 9.0 }));
             DataTable t = db.DTList("select * from m");
             Assert.Equal(1, t.Rows.Count);
             Assert.Equal("first", t.Rows[0]["name"]);

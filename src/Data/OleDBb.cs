@@ -711,7 +711,7 @@ namespace LanriZo.Data
                 }
             }
 
-            strSql.Append("Where " + WhereName + WhereValue);
+            strSql.Append("Where " + WhereName + "=@WhereValue");
 
             OleDbConnection conn = null;
             OleDbCommand cmd  = null;
@@ -723,6 +723,7 @@ namespace LanriZo.Data
                 {
                     cmd.Parameters.AddWithValue("@" + Items[i],values[i]); 
                 }
+                cmd.Parameters.AddWithValue("@WhereValue", WhereValue);
                 if (conn.State != ConnectionState.Open)
                 {
                     conn.Open();

@@ -19,7 +19,7 @@ namespace LanriZo.Data
             }
             if (text.ToLower().IndexOf("drop table ") != -1)
             {
-                text = text.ToLower().Replace("drop table ","");
+                text = System.Text.RegularExpressions.Regex.Replace(text, "drop table ", "", System.Text.RegularExpressions.RegexOptions.IgnoreCase);
             }
             return text.Replace("'","''");
         }

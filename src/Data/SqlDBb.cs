@@ -609,7 +609,7 @@ namespace LanriZo.Data
         /// </summary>
         /// <param name="TableName">表格名称</param>
         /// <param name="WhereName">条件字段</param>
-        /// <param name="WhereValue">条件值(where xx=@xx)</param>
+        /// <param name="WhereValue">条件值(where 条件字段=@WhereValue)</param>
         /// <param name="Items">修改更新项数组</param>
         /// <param name="values">修改更新值数组</param>
         /// <returns></returns>
@@ -629,7 +629,7 @@ namespace LanriZo.Data
                     str.Append(Items[i] + "=@" + Items[i] + ",");
                 }
             }
-            str.Append("Where " + WhereName + WhereValue);
+            str.Append("Where " + WhereName + "=@WhereValue");
             SqlConnection conn = null;
             SqlCommand cmd = null;
             try
@@ -641,6 +641,7 @@ namespace LanriZo.Data
                 {
                     cmd.Parameters.AddWithValue("@" + Items[i], values[i]);
                 }
+                cmd.Parameters.AddWithValue("@WhereValue", WhereValue);
                 if (conn.State != ConnectionState.Open)
                     conn.Open();
                 int Rcount = cmd.ExecuteNonQuery();
