@@ -69,8 +69,6 @@ intptr_t CreateFile(const char *name, uint32_t access, int share, void *security
     case MODE_OPEN_OR_CREATE: oflags |= O_CREAT; break;
     case MODE_TRUNCATE: oflags |= O_TRUNC; break;
     }
-    /* A writable map needs a readable descriptor, as on Windows a write view also reads. */
-    if ((oflags & O_ACCMODE) == O_WRONLY) oflags = (oflags & ~O_ACCMODE) | O_RDWR;
     int fd = open(name, oflags, 0644);
     return fd < 0 ? INVALID_HANDLE : add_handle(fd, 0, 0);
 }

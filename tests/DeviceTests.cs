@@ -36,6 +36,26 @@ namespace LanriZo.Tests
                 Assert.Equal(-1, writer.Write(data, 0, 1, 101));
             }
             Assert.Equal(data, File.ReadAllBytes(file));
+
+            // Write-only access; reads and writes from an array offset move on by the count.
+            using (CysabexFileStream writer = new CysabexFileStream(file, FileAccess.Write))
+            {
+                Assert.Equal(1, writer.Write(data, 90, 10));
+                Assert.Equal(1, writer.Write(data, 50, 10));
+                Assert.Equal(20u, writer.Position);
+            }
+            byte[] expected = data.Skip(90).Take(10).Concat(data.Skip(50).Take(10)).Concat(data.Skip(20)).ToArray();
+            Assert.Equal(expected, File.ReadAllBytes(file));
+            using (CysabexFileStream reader = new CysabexFileStream(file, FileAccess.Read))
+            {
+                byte[] back = new byte[30];
+                Assert.Equal(1, reader.Read(ref back, 10, 20));
+                Assert.Equal(20u, reader.Position);
+                reader.Position = 95;
+                Assert.Equal(1, reader.Read(ref back, 5, 10));
+                Assert.Equal(100u, reader.Position);
+                Assert.Equal(new byte[5].Concat(expected.Skip(95)).Concat(expected.Take(20)), back);
+            }
             CysabexTools.ClearMemory();
         }
 

@@ -149,11 +149,11 @@ namespace LanriZo.IO
                     vMappingHandle = CreateFileMapping(vFileHandle, IntPtr.Zero, PAGE_READWRITE,
                         0, filelength, guids);
 
-                    vHead = MapViewOfFile(vMappingHandle, FILE_MAP_COPY | FILE_MAP_READ | FILE_MAP_WRITE, 0, 0, IntPtr.Zero);
+                    vHead = MapViewOfFile(vMappingHandle, FILE_MAP_READ | FILE_MAP_WRITE, 0, 0, IntPtr.Zero);
 
                     break;
                 case FileAccess.Write:
-                    vFileHandle = CreateFile(_FilePath, GENERIC_WRITE, FileShare.Write, IntPtr.Zero,
+                    vFileHandle = CreateFile(_FilePath, GENERIC_READ | GENERIC_WRITE, FileShare.Write, IntPtr.Zero,
                      FileMode.OpenOrCreate, FILE_ATTRIBUTE_NORMAL | FILE_FLAG_SEQUENTIAL_SCAN, IntPtr.Zero);
                     if (filesize > 0)
                     {
@@ -166,13 +166,14 @@ namespace LanriZo.IO
                     vMappingHandle = CreateFileMapping(vFileHandle, IntPtr.Zero, PAGE_READWRITE,
                         0, filelength, guids);
 
-                    vHead = MapViewOfFile(vMappingHandle, FILE_MAP_COPY | FILE_MAP_READ | FILE_MAP_WRITE, 0, 0, IntPtr.Zero);
+                    vHead = MapViewOfFile(vMappingHandle, FILE_MAP_READ | FILE_MAP_WRITE, 0, 0, IntPtr.Zero);
 
                     break;
                 default:
                     break;
             }
             CloseHandle(vFileHandle);
+            vFileHandle = IntPtr.Zero;
         }
 
         /// <summary>
@@ -235,14 +236,14 @@ namespace LanriZo.IO
             {
                 return 0;   //读到尾则自动返回，并返回值0。
             }
-            if (posi + count - offset > filelength)
+            if (posi + count > filelength)
             {
-                Marshal.Copy(vHead + (int)posi, readbyts, offset, (int)(count-(posi+count-offset-filelength)));  
-                posi += (uint)(count - (posi + count - offset - filelength));//分析指针位置
+                Marshal.Copy(vHead + (int)posi, readbyts, offset, (int)(filelength - posi));  
+                posi = filelength;//分析指针位置
                 return 1; 
             }
             Marshal.Copy(vHead + (int)posi, readbyts, offset, count);
-            posi += (uint)(count - offset);//分析指针位置
+            posi += (uint)count;//分析指针位置
             return 1;
         }
         /// <summary>
@@ -262,9 +263,9 @@ namespace LanriZo.IO
             {
                 return 0;   //读到尾则自动返回，并返回值0。
             }
-            if (position+ count - offset > filelength)
+            if (position + count > filelength)
             {
-                Marshal.Copy(vHead + (int)position, readbyts, offset, (int)(count-(position+count-offset-filelength)));
+                Marshal.Copy(vHead + (int)position, readbyts, offset, (int)(filelength - position));
                 return 1;
             }
             Marshal.Copy(vHead + (int)position, readbyts, offset, count);
@@ -282,14 +283,15 @@ namespace LanriZo.IO
             {
                 return -1;
             }
-            if (posi + count - offset > filelength)
+            if (posi + count > filelength)
             {
-                Marshal.Copy(byts,offset,vHead + (int)posi, (int)(count-(posi+count-offset-filelength)));
+                Marshal.Copy(byts,offset,vHead + (int)posi, (int)(filelength - posi));
                 //写入文件的同时，缓冲内存文件必须应更新，必须用内存映射文件的头指针进行写入。
+                posi = filelength;//分析指针位置
                 return 1;
             }
             Marshal.Copy(byts, offset, vHead + (int)posi, count);
-            posi += (uint)(count - offset);//分析指针位置
+            posi += (uint)count;//分析指针位置
             return 1;
         }
         /// <summary>
@@ -309,9 +311,9 @@ namespace LanriZo.IO
             {
                 return -1;
             }
-            if ((long)position + count - offset > filelength)
+            if ((long)position + count > filelength)
             {
-                Marshal.Copy(byts, offset, vHead + (int)position, (int)(count - (position + count - offset - filelength)));
+                Marshal.Copy(byts, offset, vHead + (int)position, (int)(filelength - position));
                 //写入文件的同时，缓冲内存文件必须应更新，必须用内存映射文件的头指针进行写入。
                 return 1;
             }
