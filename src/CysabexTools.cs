@@ -18,7 +18,7 @@ namespace LanriZo
     {
         #region 释放内存
         [DllImport("kernel32.dll", EntryPoint = "SetProcessWorkingSetSize")]
-        private static extern int SetProcessWorkingSetSize(IntPtr hProcess, int dwMinimumWorkingSetSize, int dwMaximumWorkingSetSize);
+        private static extern int SetProcessWorkingSetSize(IntPtr hProcess, IntPtr dwMinimumWorkingSetSize, IntPtr dwMaximumWorkingSetSize);
         [DllImport("kernel32.dll", EntryPoint = "GetCurrentProcess")]
         private static extern IntPtr GetCurrentProcess();
         #endregion
@@ -94,7 +94,7 @@ namespace LanriZo
                 {
                     if (chrTemp == 32 && str[i].ToString() == " ") continue;
                     if (chrTemp == 46 && str[i].ToString() == ".") continue;
-                    if (chrTemp != 63 || ss == "?") return false;
+                    if (chrTemp != 63 || ss == "?" || str[i] < '\u4e00' || str[i] > '\u9fa5') return false;
                 }
             }
             if (str.Substring(str.Length - 1) == "." || str[0].ToString() == ".") return false;
@@ -123,7 +123,7 @@ namespace LanriZo
                     {
                         if (chrTemp == 32 && str[i].ToString() == " ") continue;
                         if (chrTemp == 46 && str[i].ToString() == ".") continue;
-                        if (chrTemp != 63 || ss == "?") return false;
+                        if (chrTemp != 63 || ss == "?" || str[i] < '\u4e00' || str[i] > '\u9fa5') return false;
                     }
                 }
             }
@@ -307,7 +307,7 @@ namespace LanriZo
         {
             try
             {
-                SetProcessWorkingSetSize(GetCurrentProcess(), -1, -1);
+                SetProcessWorkingSetSize(GetCurrentProcess(), (IntPtr)(-1), (IntPtr)(-1));
             }
             catch
             {

@@ -164,6 +164,7 @@ int SetProcessWorkingSetSize(intptr_t process, intptr_t min, intptr_t max)
 /* Linux has no 8.3 names: the short form of a path is the path itself. */
 uint32_t GetShortPathName(const char *path, char *out, uint32_t len)
 {
+    if (access(path, F_OK) != 0) return 0;
     size_t n = strlen(path);
     if (n + 1 > len) return (uint32_t)(n + 1);
     memcpy(out, path, n + 1);

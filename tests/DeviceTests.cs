@@ -74,6 +74,22 @@ namespace LanriZo.Tests
         }
 
         [Fact]
+        public void SoundInputPlaysSilenceWhenShortAndReportsAMissingDevice()
+        {
+            string output = Path.GetTempFileName();
+            Environment.SetEnvironmentVariable("LANRIZO_WAVE_OUT", output);
+            CysabexSoundInput player = new CysabexSoundInput(CysabexSecond.P8000, CysabexBits.Bits8, CysabexChannels.Channels1, 256, 3);
+            NetTests.Wait(() => new FileInfo(output).Length >= 256);
+            player.Stop();
+            byte[] played = File.ReadAllBytes(output);
+            Assert.NotEmpty(played);
+            Assert.All(played, b => Assert.Equal(128, b));
+
+            Environment.SetEnvironmentVariable("LANRIZO_WAVE_OUT", "");
+            Assert.ThrowsAny<Exception>(() => new CysabexSoundInput(CysabexSecond.P8000, CysabexBits.Bits8, CysabexChannels.Channels1, 256, 3));
+        }
+
+        [Fact]
         public void SoundOutputRecordsDeviceInput()
         {
             string input = Path.GetTempFileName();
@@ -95,7 +111,8 @@ namespace LanriZo.Tests
             string output = Path.GetTempFileName();
             Environment.SetEnvironmentVariable("LANRIZO_WAVE_OUT", output);
             byte[] samples = NetTests.Data(64);
-            string wav = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N") + ".wav");
+            // A path longer than the first buffer for its short form.
+            string wav = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N") + Guid.NewGuid().ToString("N") + Guid.NewGuid().ToString("N") + ".wav");
             using (BinaryWriter w = new BinaryWriter(File.Create(wav)))
             {
                 w.Write("RIFF".ToCharArray()); w.Write(36 + samples.Length); w.Write("WAVEfmt ".ToCharArray());
@@ -106,6 +123,7 @@ namespace LanriZo.Tests
             play.playMusic(wav);
             play.stopMusic(wav);
             Assert.Equal(samples, File.ReadAllBytes(output));
+            Assert.Throws<FileNotFoundException>(() => play.playMusic(wav + ".missing"));
         }
 
         private static int IndexOf(byte[] hay, byte[] needle)

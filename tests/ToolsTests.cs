@@ -23,6 +23,7 @@ namespace LanriZo.Tests
             Assert.True(CysabexTools.IsLetter("a-b", new[] { "-" }));
             Assert.True(CysabexTools.IsChineseOrLetterOrNumeric("中文 ab1"));
             Assert.False(CysabexTools.IsChineseOrLetterOrNumeric("ab?"));
+            Assert.False(CysabexTools.IsChineseOrLetterOrNumeric("café"));
             Assert.True(CysabexTools.IsChineseOrLetterOrNumeric("ab_", new[] { "_" }));
             Assert.False(CysabexTools.IsLetter(""));
         }

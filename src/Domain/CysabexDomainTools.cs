@@ -29,12 +29,14 @@ namespace LanriZo.Domain
                     if (child.SchemaClassName == "User")
                     {
                         Username = child.Name.ToString();
-                        FullName = child.Properties["FullName"][0].ToString();
-                        dec = child.Properties["Description"][0].ToString();
+                        FullName = System.Convert.ToString(child.Properties["FullName"].Value);
+                        dec = System.Convert.ToString(child.Properties["Description"].Value);
                         // Each entry is name, full name and description joined by CRLF.
                         ac.Add(Username + "\r\n" + FullName + "\r\n" + dec);
                     }
+                    child.Dispose();
                 }
+                localMachine.Dispose();
             }
             catch
             { }

@@ -45,6 +45,9 @@ namespace LanriZo.Sound
             }
             catch
             {
+                //设备打开失败时释放已创建的对象，并报告错误
+                Stop();
+                throw;
             }
         }
         /// <summary>
@@ -85,7 +88,7 @@ namespace LanriZo.Sound
                 {
                     for (int i = 0; i < m_PlayBuffer.Length; i++)
                     {
-                        m_PlayBuffer[i] = 0;
+                        m_PlayBuffer[i] = (byte)(fmt.wBitsPerSample == 8 ? 128 : 0);//8位PCM的静音为128
                     }
                 }
                 // Exactly size bytes go to the device, even when the buffer is larger.

@@ -111,6 +111,7 @@ namespace LanriZo.Sound
             catch
             {
                 stopRecord();
+                throw;
             }
         }
 

@@ -37,7 +37,16 @@ namespace LanriZo.Sound
 
                 // An MCI command string is split on spaces, so the 8.3 short form keeps a path
                 // with spaces from breaking into separate tokens.
-                GetShortPathName(name, shortPath, shortPath.Capacity);
+                int length = GetShortPathName(name, shortPath, shortPath.Capacity);
+                if (length > shortPath.Capacity)
+                {
+                    shortPath.Capacity = length;
+                    length = GetShortPathName(name, shortPath, shortPath.Capacity);
+                }
+                if (length == 0)
+                {
+                    throw new System.IO.FileNotFoundException(null, name);
+                }
 
                 name = shortPath.ToString();
 
@@ -63,7 +72,16 @@ namespace LanriZo.Sound
             {
                 System.Text.StringBuilder shortPath = new System.Text.StringBuilder(80);
 
-                GetShortPathName(name, shortPath, shortPath.Capacity);
+                int length = GetShortPathName(name, shortPath, shortPath.Capacity);
+                if (length > shortPath.Capacity)
+                {
+                    shortPath.Capacity = length;
+                    length = GetShortPathName(name, shortPath, shortPath.Capacity);
+                }
+                if (length == 0)
+                {
+                    throw new System.IO.FileNotFoundException(null, name);
+                }
 
                 name = shortPath.ToString();
 
@@ -87,7 +105,12 @@ namespace LanriZo.Sound
         {
             System.Text.StringBuilder shortPath = new System.Text.StringBuilder(80);
 
-            GetShortPathName(name, shortPath, shortPath.Capacity);
+            int length = GetShortPathName(name, shortPath, shortPath.Capacity);
+            if (length > shortPath.Capacity)
+            {
+                shortPath.Capacity = length;
+                GetShortPathName(name, shortPath, shortPath.Capacity);
+            }
 
             name = shortPath.ToString();
 
