@@ -45,6 +45,9 @@ namespace LanriZo
           int _mappingMode,
           EmfToWmfBitsFlags _flags);
 
+        [DllImport("gdi32.dll")]
+        private static extern bool DeleteEnhMetaFile(IntPtr hemf);
+
         private enum EmfToWmfBitsFlags
         {
             EmfToWmfBitsFlagsDefault = 0x00000000,
@@ -62,7 +65,6 @@ namespace LanriZo
             MemoryStream memoryStream = null;
             Graphics graphics = null;
 
-            // The loaded image is not disposed, so the source file stays locked.
             image = System.Drawing.Image.FromFile(fromfile);
 
             try
@@ -72,7 +74,8 @@ namespace LanriZo
 
                 // A RichTextBox device context sets the reference resolution of the metafile
                 // recorded into the memory stream.
-                using (graphics = new RichTextBox().CreateGraphics())
+                using (RichTextBox box = new RichTextBox())
+                using (graphics = box.CreateGraphics())
                 {
                     IntPtr hdc = graphics.GetHdc();
                     metafileImage = new Metafile(memoryStream, hdc);
@@ -91,6 +94,7 @@ namespace LanriZo
                 uint bufferSize = GdipEmfToWmfBits(henhmetafile, 0, null, 8, EmfToWmfBitsFlags.EmfToWmfBitsFlagsDefault);
                 byte[] buffer = new byte[bufferSize];
                 GdipEmfToWmfBits(henhmetafile, bufferSize, buffer, 8, EmfToWmfBitsFlags.EmfToWmfBitsFlagsDefault);
+                DeleteEnhMetaFile(henhmetafile);
                 for (int i = 0; i < buffer.Length; i++)
                 {
                     hexBuffer.Append(string.Format("{0:X2}", buffer[i]));
@@ -127,6 +131,8 @@ namespace LanriZo
 
                 if (memoryStream != null)
                     memoryStream.Close();
+
+                image.Dispose();
             }
         }
         public string ImageToRichTextBox2(System.Drawing.Image _image)
@@ -140,7 +146,8 @@ namespace LanriZo
             {
                 memoryStream = new MemoryStream();
 
-                using (graphics = new RichTextBox().CreateGraphics())
+                using (RichTextBox box = new RichTextBox())
+                using (graphics = box.CreateGraphics())
                 {
                     IntPtr hdc = graphics.GetHdc();
                     metafileImage = new Metafile(memoryStream, hdc);
@@ -157,6 +164,7 @@ namespace LanriZo
                 uint bufferSize = GdipEmfToWmfBits(henhmetafile, 0, null, 8, EmfToWmfBitsFlags.EmfToWmfBitsFlagsDefault);
                 byte[] buffer = new byte[bufferSize];
                 GdipEmfToWmfBits(henhmetafile, bufferSize, buffer, 8, EmfToWmfBitsFlags.EmfToWmfBitsFlagsDefault);
+                DeleteEnhMetaFile(henhmetafile);
 
                 for (int i = 0; i < buffer.Length; i++)
                 {

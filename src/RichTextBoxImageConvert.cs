@@ -30,6 +30,8 @@ namespace LanriZo
         [DllImport("gdiplus.dll")]
         private static extern uint GdipEmfToWmfBits(IntPtr _hEmf, uint _bufferSize,
         byte[] _buffer, int _mappingMode, EmfToWmfBitsFlags _flags);
+        [DllImport("gdi32.dll")]
+        private static extern bool DeleteEnhMetaFile(IntPtr hemf);
         #endregion
         /// <summary>
         /// 图片到格式化字符串
@@ -50,7 +52,8 @@ namespace LanriZo
                 #region 创建metafile
                 // The RichTextBox screen DC is the reference device, so its resolution sets the
                 // metafile's units.
-                using (grp = new RichTextBox().CreateGraphics())
+                using (RichTextBox box = new RichTextBox())
+                using (grp = box.CreateGraphics())
                 {
                     IntPtr ipHdc = grp.GetHdc();
                     // The metafile records into ms, so ms must stay open until mf is disposed.
@@ -71,6 +74,7 @@ namespace LanriZo
                 byte[] _buffer = new byte[_bufferSize];
                 GdipEmfToWmfBits(_hEmf, _bufferSize, _buffer,
                 MM_ANISOTROPIC, EmfToWmfBitsFlags.EmfToWmfBitsFlagsDefault);
+                DeleteEnhMetaFile(_hEmf);
                 // Each byte becomes two uppercase hex digits, such as 0x0A giving "0A", so the
                 // text is twice the buffer length.
                 for (int i = 0; i < _buffer.Length; ++i)
@@ -99,6 +103,7 @@ namespace LanriZo
                     mf.Dispose();
                 if (ms != null)
                     ms.Close();
+                _image.Dispose();
             }
         }
 
@@ -121,7 +126,8 @@ namespace LanriZo
                 strbuilder = new StringBuilder();
                 ms = new MemoryStream();
                 #region 创建metafile
-                using (grp = new RichTextBox().CreateGraphics())
+                using (RichTextBox box = new RichTextBox())
+                using (grp = box.CreateGraphics())
                 {
                     IntPtr ipHdc = grp.GetHdc();
                     mf = new Metafile(ms, ipHdc);
@@ -138,6 +144,7 @@ namespace LanriZo
                 byte[] _buffer = new byte[_bufferSize];
                 GdipEmfToWmfBits(_hEmf, _bufferSize, _buffer,
                 MM_ANISOTROPIC, EmfToWmfBitsFlags.EmfToWmfBitsFlagsDefault);
+                DeleteEnhMetaFile(_hEmf);
                 for (int i = 0; i < _buffer.Length; ++i)
                 {
                     strbuilder.Append(String.Format("{0:X2}", _buffer[i]));
