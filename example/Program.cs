@@ -69,7 +69,7 @@ class Program
             db.ModifyDataBase("create table fruit (id integer primary key, name nvarchar(20))");
             db.InsertData("fruit", new[] { "id", "name" }, new object[] { 1, "apple" });
             db.InsertData("fruit", new[] { "id", "name" }, new object[] { 2, "pear" });
-            db.ModifyData("fruit", "id=", "2", new[] { "name" }, new object[] { "plum" });
+            db.ModifyData("fruit", "id", "2", new[] { "name" }, new object[] { "plum" });
             foreach (System.Data.DataRow r in db.DTList("select id, name from fruit order by id").Rows)
                 Console.WriteLine("sql row: " + r["id"] + " " + r["name"]);
             Console.WriteLine("sql count: " + db.GetDataTableCount("fruit"));
