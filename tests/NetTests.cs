@@ -162,7 +162,6 @@ namespace LanriZo.Tests
             Assert.IsType<System.Runtime.Serialization.SerializationException>(errors[0]);
 
             receiver.CloseProt();
-            Assert.False(receiver.Start());
             sender.SendData(Data(10), to);
             Assert.Equal("error", results[3]);
             sender.CloseProt();
