@@ -37,7 +37,7 @@ namespace LanriZo.ControlRegion
                     if (bitmap.GetPixel(x, y) != bg)
                     {
                         x0 = x;
-                        int x1 = x; x1 = x0;//初始区域
+                        int x1 = x0;//初始区域
                         for (; x1 < bitmap.Width; x1++)
                         {
                             if (bitmap.GetPixel(x1, y) == bg)

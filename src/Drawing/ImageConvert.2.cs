@@ -54,8 +54,8 @@ namespace LanriZo.Drawing
         {
             try
             {
-                double jiBeiX = (double)image.Width / (double)width;
-                double jiBeiY = (double)image.Height / (double)height;
+                double jiBeiX = (double)image.Width / width;
+                double jiBeiY = (double)image.Height / height;
 
                 if (jiBeiX < jiBeiY)
                 {
@@ -81,8 +81,7 @@ namespace LanriZo.Drawing
         /// <returns></returns>
         public static Image ByteToImage(byte[] imatemp)
         {
-            Image imagetemp = (Image)ObjectConvert.BytesToObject(imatemp);
-            return imagetemp;
+            return (Image)ObjectConvert.BytesToObject(imatemp);
         }
 
         /// <summary>
@@ -92,11 +91,10 @@ namespace LanriZo.Drawing
         /// <returns></returns>
         public static byte[] ImageToByte(Image images)
         {
-            byte[] b = ObjectConvert.ObjectToBytes(images);
-            return b;
+            return ObjectConvert.ObjectToBytes(images);
         }
-        private static System.Drawing.Imaging.ImageCodecInfo[] iilis = System.Drawing.Imaging.ImageCodecInfo.GetImageEncoders();
-        private static System.Drawing.Imaging.ImageCodecInfo ici = null;
+        private static System.Drawing.Imaging.ImageCodecInfo[] imageEncoders = System.Drawing.Imaging.ImageCodecInfo.GetImageEncoders();
+        private static System.Drawing.Imaging.ImageCodecInfo jpegCodec = null;
 
         /// <summary>
         /// 得到压缩图片
@@ -112,13 +110,13 @@ namespace LanriZo.Drawing
                 #region 取得能编码的ImageCodecInfo
 
 
-                if (ici == null)
+                if (jpegCodec == null)
                 {
-                    foreach (System.Drawing.Imaging.ImageCodecInfo image in iilis)
+                    foreach (System.Drawing.Imaging.ImageCodecInfo image in imageEncoders)
                     {
                         if (image.MimeType == "image/jpeg")
                         {
-                            ici = image;
+                            jpegCodec = image;
                             break;
                         }
                     }
@@ -134,7 +132,7 @@ namespace LanriZo.Drawing
 
                 MemoryStream ms = new MemoryStream();
 
-                img.Save(ms, ici, ep);
+                img.Save(ms, jpegCodec, ep);
 
                 byte[] result = ms.ToArray();
 

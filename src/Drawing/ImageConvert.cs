@@ -33,8 +33,8 @@ namespace LanriZo.Drawing
         {
             try
             {
-                double px = (double)image.Width / (double)width;
-                double py = (double)image.Height / (double)height;
+                double px = (double)image.Width / width;
+                double py = (double)image.Height / height;
                 if (px < py) px = py;
 
                 int aft_width = (int)(image.Width / px);
@@ -49,20 +49,18 @@ namespace LanriZo.Drawing
         #region 图片与二进制转换(系列化图片,速度最快，但图片小性能有损失)
         public static Image ByteToImage(byte[] imatemp)
         {
-            Image result = (Image)ObjectConvert.BytesToObject(imatemp);
-            return result;
+            return (Image)ObjectConvert.BytesToObject(imatemp);
         }
         public static byte[] ImageToByte(Image images)
         {
-            byte[] result = ObjectConvert.ObjectToBytes(images);
-            return result;
+            return ObjectConvert.ObjectToBytes(images);
         }
         #endregion
 
         #region 压缩图片(最好指定的尺寸小于原尺寸)，压缩成jpeg格式
         #region 获得ImageCodeInfo对象
-        static ImageCodecInfo[] iilis = ImageCodecInfo.GetImageEncoders();
-        static ImageCodecInfo ici = null;
+        static ImageCodecInfo[] imageEncoders = ImageCodecInfo.GetImageEncoders();
+        static ImageCodecInfo jpegCodec = null;
         #endregion
         /// <summary>
         /// 压缩图片
@@ -74,31 +72,31 @@ namespace LanriZo.Drawing
         {
             try
             {
-                if (ici == null)
+                if (jpegCodec == null)
                 {
-                    foreach (ImageCodecInfo ii in iilis)
+                    foreach (ImageCodecInfo codec in imageEncoders)
                     {
-                        if (ii.MimeType == "image/jpeg")
+                        if (codec.MimeType == "image/jpeg")
                         {
-                            ici = ii;
+                            jpegCodec = codec;
                             break;
                         }
                     }
                 }
                 EncoderParameters ep = new EncoderParameters(1);
                 ep.Param[0] = new EncoderParameter(System.Drawing.Imaging.Encoder.Quality, no);
-                System.IO.MemoryStream fs = new System.IO.MemoryStream();
+                System.IO.MemoryStream ms = new System.IO.MemoryStream();
                 //保存图片
-                img.Save(fs, ici, ep);
+                img.Save(ms, jpegCodec, ep);
 
 
 
-                byte[] temp = fs.ToArray();
+                byte[] temp = ms.ToArray();
 
                 img.Dispose();
 
 
-                fs.Dispose();
+                ms.Dispose();
                 return temp;
             }
             catch { }
