@@ -160,8 +160,8 @@ namespace LanriZo.Net.Tcp
 
                _TcpClient = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
 
-               ZenroTorNetConnectClass sisnetconnect = new ZenroTorNetConnectClass();
-               bool result = sisnetconnect.BeginConnect(_TcpClient, serverEP);
+               ZenroTorNetConnectClass netConnect = new ZenroTorNetConnectClass();
+               bool result = netConnect.BeginConnect(_TcpClient, serverEP);
 
                if (result)
                {
@@ -288,7 +288,7 @@ namespace LanriZo.Net.Tcp
                    // The buffer doubles when full and is capped at the announced length. For
                    // 200000 bytes the sizes are 65536, 131072, then 200000. The long arithmetic
                    // keeps Length * 2 from overflowing int.
-                   int newsize = (int)Math.Min((long)bodylength, (long)netitemclass.detail_byte.Length * 2);
+                   int newsize = (int)Math.Min(bodylength, (long)netitemclass.detail_byte.Length * 2);
                    Array.Resize(ref netitemclass.detail_byte, newsize);
                }
                _TcpClient.BeginReceive(netitemclass.detail_byte, netitemclass.detail_RecvLength, netitemclass.detail_byte.Length - netitemclass.detail_RecvLength, SocketFlags.None, new AsyncCallback(Recv_Detail_Callback), netitemclass);

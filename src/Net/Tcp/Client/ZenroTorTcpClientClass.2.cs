@@ -367,7 +367,7 @@ namespace LanriZo.Net.Tcp.Client
             {
                 if (detail_RecvLength == detail_byte.Length && detail_RecvLength < detail_Length)
                 {
-                    int newSize = (int)Math.Min((long)detail_Length, (long)detail_byte.Length * 2);
+                    int newSize = (int)Math.Min(detail_Length, (long)detail_byte.Length * 2);
                     Array.Resize(ref detail_byte, newSize);
                 }
                 _Skt.BeginReceive(detail_byte, detail_RecvLength, detail_byte.Length - detail_RecvLength, SocketFlags.None, new AsyncCallback(Recv_Detail_Callback), null);

@@ -203,8 +203,8 @@ namespace LanriZo.Net.Tcp.Client
         /// <returns>是否正确连接服务器</returns>
         public Boolean ConnectToServer(System.Net.IPEndPoint ipend)
         {
-            ZenroTorNetConnectClass ssnc = new ZenroTorNetConnectClass();
-            Boolean ret = ssnc.Connect(_Skt, ipend, 3);
+            ZenroTorNetConnectClass netConnect = new ZenroTorNetConnectClass();
+            Boolean ret = netConnect.Connect(_Skt, ipend, 3);
             if (ret == true)
             {
                 uint dummy = 0;
@@ -357,7 +357,7 @@ namespace LanriZo.Net.Tcp.Client
             {
                 if (detail_RecvLength == detail_byte.Length && detail_RecvLength < detail_length)
                 {
-                    Array.Resize(ref detail_byte, (int)Math.Min((long)detail_length, (long)detail_byte.Length * 2));
+                    Array.Resize(ref detail_byte, (int)Math.Min(detail_length, (long)detail_byte.Length * 2));
                 }
                 _Skt.BeginReceive(
                     detail_byte,
@@ -416,7 +416,7 @@ namespace LanriZo.Net.Tcp.Client
             Recv_Head();
         }
 
-        #region 4：触发接受到服务器端数据事件
+        #region 触发接受到服务器端数据事件
         private void OnReceive_fun(byte[] allbytes)
         {
             try

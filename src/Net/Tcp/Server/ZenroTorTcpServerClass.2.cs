@@ -221,9 +221,9 @@ namespace LanriZo.Net.Tcp.Server
 
                 client.PSocket.IOControl(System.Net.Sockets.IOControlCode.KeepAliveValues, inOptionValues, null);
 
-                client.OnReceive += new ZenroTorTcpServerClientItemClass.OnReceiveEventArgsHandler(sstc_OnReceive);
-                client.OnNetError += new ZenroTorTcpServerClientItemClass.OnNetErrorEventArgsHandler(sstc_OnNetError);
-                client.OnConnectClose += new ZenroTorTcpServerClientItemClass.OnConnectCloseEventArgsHandler(sstc_OnConnectClose);
+                client.OnReceive += new ZenroTorTcpServerClientItemClass.OnReceiveEventArgsHandler(client_OnReceive);
+                client.OnNetError += new ZenroTorTcpServerClientItemClass.OnNetErrorEventArgsHandler(client_OnNetError);
+                client.OnConnectClose += new ZenroTorTcpServerClientItemClass.OnConnectCloseEventArgsHandler(client_OnConnectClose);
                 client.Start();
                 //通知连接上了
                 onConnected(client, client.PSocket.Connected);
@@ -243,7 +243,7 @@ namespace LanriZo.Net.Tcp.Server
         /// </summary>
         /// <param name="sender"></param>
         /// <param name="e"></param>
-        private void sstc_OnReceive(object sender, byte[] recvByte)
+        private void client_OnReceive(object sender, byte[] recvByte)
         {
             this.onReceive.Invoke(sender, recvByte);
         }
@@ -260,7 +260,7 @@ namespace LanriZo.Net.Tcp.Server
             }
         }
 
-        private void sstc_OnNetError(object sender, Exception errorinfo)
+        private void client_OnNetError(object sender, Exception errorinfo)
         {
             onNetError(sender, errorinfo);
         }
@@ -270,7 +270,7 @@ namespace LanriZo.Net.Tcp.Server
         /// </summary>
         /// <param name="sender"></param>
         /// <param name="e"></param>
-        private void sstc_OnConnectClose(object sender, EventArgs e)
+        private void client_OnConnectClose(object sender, EventArgs e)
         {
             try
             {

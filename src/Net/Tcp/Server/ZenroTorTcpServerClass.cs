@@ -201,13 +201,13 @@ namespace LanriZo.Net.Tcp.Server
         {
             try
             {
-                ZenroTorTcpServerClientItemClass sstc = new ZenroTorTcpServerClientItemClass();
+                ZenroTorTcpServerClientItemClass client = new ZenroTorTcpServerClientItemClass();
 
-                sstc.PSocket = _Skt.EndAccept(ar);
+                client.PSocket = _Skt.EndAccept(ar);
 
                 lock (ClientList)
                 {
-                    ClientList.Add(sstc);
+                    ClientList.Add(client);
                 }
 
                 WaitConnect();
@@ -221,15 +221,15 @@ namespace LanriZo.Net.Tcp.Server
 
                 try
                 {
-                    sstc.PSocket.IOControl(IOControlCode.KeepAliveValues, inOptionValues, null);
+                    client.PSocket.IOControl(IOControlCode.KeepAliveValues, inOptionValues, null);
                 }
                 catch { }
 
-                sstc.OnReceive += new ZenroTorTcpServerClientItemClass.OnReceiveEventArgsHandler(sstc_OnReceive);
-                sstc.OnNetError += new ZenroTorTcpServerClientItemClass.OnNetErrorEventArgsHandler(sstc_OnNetError);
-                sstc.OnConnectClose += new ZenroTorTcpServerClientItemClass.OnConnectCloseEventArgsHandler(sstc_OnConnectClose);
-                sstc.Start();
-                _OnConnected(sstc, sstc.PSocket.Connected);
+                client.OnReceive += new ZenroTorTcpServerClientItemClass.OnReceiveEventArgsHandler(client_OnReceive);
+                client.OnNetError += new ZenroTorTcpServerClientItemClass.OnNetErrorEventArgsHandler(client_OnNetError);
+                client.OnConnectClose += new ZenroTorTcpServerClientItemClass.OnConnectCloseEventArgsHandler(client_OnConnectClose);
+                client.Start();
+                _OnConnected(client, client.PSocket.Connected);
             }
             catch { WaitConnect(); }
         }
@@ -239,7 +239,7 @@ namespace LanriZo.Net.Tcp.Server
         /// </summary>
         /// <param name="sender"></param>
         /// <param name="recvByte"></param>
-        private void sstc_OnReceive(object sender, byte[] recvByte)
+        private void client_OnReceive(object sender, byte[] recvByte)
         {
             //触发服务器接收客户器数据事件
             _OnReceive(sender, recvByte);
@@ -254,11 +254,11 @@ namespace LanriZo.Net.Tcp.Server
             }
             catch { }
         }
-        private void sstc_OnNetError(object sender, Exception errorinfo)
+        private void client_OnNetError(object sender, Exception errorinfo)
         {
             _OnNetError(sender, errorinfo);
         }
-        private void sstc_OnConnectClose(object sender, EventArgs e)
+        private void client_OnConnectClose(object sender, EventArgs e)
         {
             try
             {

@@ -211,7 +211,7 @@ public class ZenroTorTcpServerClientItemClass
     {
         try {
             if (detail_RecvLength == detail_byte.Length && detail_RecvLength < detail_length) {
-                Array.Resize(ref detail_byte, (int)Math.Min((long)detail_length, (long)detail_byte.Length * 2));
+                Array.Resize(ref detail_byte, (int)Math.Min(detail_length, (long)detail_byte.Length * 2));
             }
             PSocket.BeginReceive(detail_byte, detail_RecvLength, detail_byte.Length - detail_RecvLength, SocketFlags.None, Recv_Detail_Callback, null);
         }

@@ -235,25 +235,25 @@ namespace LanriZo.Net.Tcp.Server
                 head_RecvLength = 0;
                 detail_RecvLength = 0;
                 //---获取长度
-                int lenght = BitConverter.ToInt32(this.head_byte, 0);
+                int length = BitConverter.ToInt32(this.head_byte, 0);
                 Array.Clear(this.head_byte, 0, this.head_byte.Length);
 
-                if (lenght < 0)
+                if (length < 0)
                 {
                     Close();
                     //中断连接
                     OnConnectCloseEventArgs(this, new EventArgs());
                     return;
                 }
-                if (lenght == 0)
+                if (length == 0)
                 {
                     OnReceive_fun(new byte[0]);
                     Recv_Head();
                     return;
                 }
                 //缓冲区随实际接收到的数据逐步增大，直到达到头部指定的长度
-                this.detail_length = lenght;
-                this.detail_byte = new byte[Math.Min(lenght, detail_InitLength)];
+                this.detail_length = length;
+                this.detail_byte = new byte[Math.Min(length, detail_InitLength)];
                 Recv_Detail();
             }
             catch (Exception ex)
@@ -272,7 +272,7 @@ namespace LanriZo.Net.Tcp.Server
             {
                 if (detail_RecvLength == detail_byte.Length && detail_RecvLength < detail_length)
                 {
-                    Array.Resize(ref detail_byte, (int)Math.Min((long)detail_length, (long)detail_byte.Length * 2));
+                    Array.Resize(ref detail_byte, (int)Math.Min(detail_length, (long)detail_byte.Length * 2));
                 }
                 PSocket.BeginReceive(this.detail_byte, this.detail_RecvLength, this.detail_byte.Length - this.detail_RecvLength, SocketFlags.None, new AsyncCallback(Recv_Detail_Callback), null);
             }
