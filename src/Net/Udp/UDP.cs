@@ -163,17 +163,17 @@ public class ZenroTorUdpClient
 
     public ZenroTorUdpClient()
     {
-        _onRecvData = new OnRecvDataEventArgsHandler(this.ZenroTorUdpClass_OnRecvData);
-        _onSendError = new OnSendErrorEventArgsHandler(this.ZenroTorUdpClass_OnSendError);
-        _onSendFinish = new OnSendFinishEventArgsHandler(this.ZenroTorUdpClass_OnSendFinish);
+        _onRecvData = new OnRecvDataEventArgsHandler(this.ZenroTorUdpClient_OnRecvData);
+        _onSendError = new OnSendErrorEventArgsHandler(this.ZenroTorUdpClient_OnSendError);
+        _onSendFinish = new OnSendFinishEventArgsHandler(this.ZenroTorUdpClient_OnSendFinish);
         _onReceiveError = new OnReceiveErrorEventArgsHandler(this.ZenroTorUdpClient_OnReceiveError);
         OpenPort();
     }
     public ZenroTorUdpClient(int port)
     {
-        _onRecvData = new OnRecvDataEventArgsHandler(this.ZenroTorUdpClass_OnRecvData);
-        _onSendError = new OnSendErrorEventArgsHandler(this.ZenroTorUdpClass_OnSendError);
-        _onSendFinish = new OnSendFinishEventArgsHandler(this.ZenroTorUdpClass_OnSendFinish);
+        _onRecvData = new OnRecvDataEventArgsHandler(this.ZenroTorUdpClient_OnRecvData);
+        _onSendError = new OnSendErrorEventArgsHandler(this.ZenroTorUdpClient_OnSendError);
+        _onSendFinish = new OnSendFinishEventArgsHandler(this.ZenroTorUdpClient_OnSendFinish);
         _onReceiveError = new OnReceiveErrorEventArgsHandler(this.ZenroTorUdpClient_OnReceiveError);
         OpenPort(port);
     }
@@ -243,17 +243,17 @@ public class ZenroTorUdpClient
 #region " 引发事件 "
 
     //接收到一个数据事件
-    private void ZenroTorUdpClass_OnRecvData(object sender, ZenroTorUdpDataClass Sdata)
+    private void ZenroTorUdpClient_OnRecvData(object sender, ZenroTorUdpDataClass Sdata)
     {
     }
 
     //发送数据发生错误
-    private void ZenroTorUdpClass_OnSendError(object sender, CysabexUdpSendData Senddata)
+    private void ZenroTorUdpClient_OnSendError(object sender, CysabexUdpSendData Senddata)
     {
     }
 
     //发送数据完成事件
-    private void ZenroTorUdpClass_OnSendFinish(object sender, CysabexUdpSendData Senddata)
+    private void ZenroTorUdpClient_OnSendFinish(object sender, CysabexUdpSendData Senddata)
     {
     }
 
@@ -360,9 +360,9 @@ public class ZenroTorUdpClient
                     continue;
                 }
                 _UdpClient.Send(b, b.Length, ipend);
-                ZenroTorUdpDataItemClass ssuite = (ZenroTorUdpDataItemClass)o;
+                ZenroTorUdpDataItemClass dataItem = (ZenroTorUdpDataItemClass)o;
                 //加入列表
-                AddRecvData(ssuite, ipend);
+                AddRecvData(dataItem, ipend);
             }
             catch (Exception ex) {
                 _onReceiveError(this, ex);
@@ -372,17 +372,17 @@ public class ZenroTorUdpClient
     }
 
     //增加接收到的数据内容
-    private void AddRecvData(ZenroTorUdpDataItemClass ssuite, IPEndPoint ipend)
+    private void AddRecvData(ZenroTorUdpDataItemClass dataItem, IPEndPoint ipend)
     {
-        ZenroTorUdpDataClass sdata = GetDataClass(ssuite.Id);
-        if (sdata == null) {
-            sdata = new ZenroTorUdpDataClass();
-            sdata.Id = ssuite.Id;
-            sdata.FormIPEndPoint = ipend;
-            RecvDataList.Add(sdata);
-            sdata.OnFinish += SData_OnFinish;
+        ZenroTorUdpDataClass dataClass = GetDataClass(dataItem.Id);
+        if (dataClass == null) {
+            dataClass = new ZenroTorUdpDataClass();
+            dataClass.Id = dataItem.Id;
+            dataClass.FormIPEndPoint = ipend;
+            RecvDataList.Add(dataClass);
+            dataClass.OnFinish += dataClass_OnFinish;
         }
-        sdata.AddDataItem(ssuite);
+        dataClass.AddDataItem(dataItem);
     }
 
     //根据ID获取数据内容块对象 
@@ -397,7 +397,7 @@ public class ZenroTorUdpClient
     }
 
     //接收数据完成
-    private void SData_OnFinish(ZenroTorUdpDataClass sender)
+    private void dataClass_OnFinish(ZenroTorUdpDataClass sender)
     {
         //清除列表
         RecvDataList.Remove(sender);

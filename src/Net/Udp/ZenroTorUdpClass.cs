@@ -61,7 +61,7 @@ namespace LanriZo.Net.Udp
             OnRecvData += new OnRecvDataEventArgsHandler(ZenroTorUdpClass_OnRecvData);
             OnSendError += new OnSendErrorEventArgsHandler(ZenroTorUdpClass_OnSendError);
             OnSendFinish += new OnSendFinishEventArgsHandler(ZenroTorUdpClass_OnSendFinish);
-            OnReceiveError += new OnReceiveErrorEventArgsHandler(ZenroTorUdpClientClass_OnReceiveError);
+            OnReceiveError += new OnReceiveErrorEventArgsHandler(ZenroTorUdpClass_OnReceiveError);
             OnCreateChannel += new OnCreateChannelEventArgsHandler(ZenroTorUdpClass_OnCreateChannel);
         }
 
@@ -156,7 +156,7 @@ namespace LanriZo.Net.Udp
         void ZenroTorUdpClass_OnSendFinish(object sender, CysabexUdpSendData Senddata)
         {
         }
-        void ZenroTorUdpClientClass_OnReceiveError(object sender, Exception ex)
+        void ZenroTorUdpClass_OnReceiveError(object sender, Exception ex)
         {
         }
         ///<summary>
@@ -211,7 +211,7 @@ namespace LanriZo.Net.Udp
         public void SendData(CysabexUdpSendData Sdi)
         {
             Queue<ZenroTorUdpDataItemClass> SendDataQueueList = GetSendDataQueueList(Sdi);
-            ZenroTorUdpDataItemClass Sitem = new ZenroTorUdpDataItemClass();
+            ZenroTorUdpDataItemClass dataItem = new ZenroTorUdpDataItemClass();
            
             int ErrorNum = 0;
             bool finish = SendDataQueueList != null;
@@ -220,8 +220,8 @@ namespace LanriZo.Net.Udp
             {                
                 if (SendByte == null)
                 {
-                    Sitem = SendDataQueueList.Dequeue();
-                    SendByte = ObjectConvert.ObjectToBytes(Sitem);
+                    dataItem = SendDataQueueList.Dequeue();
+                    SendByte = ObjectConvert.ObjectToBytes(dataItem);
                 }
                 try
                 {
@@ -230,7 +230,7 @@ namespace LanriZo.Net.Udp
                     long sum = 1000;//定义等待次数
                     for (long j = 0; j < sum; j++)//按等待次数循环
                     {
-                        finish = IsReCallData(Sitem.Id, Sitem.Index);
+                        finish = IsReCallData(dataItem.Id, dataItem.Index);
                         if (finish)
                         {
                             break;
@@ -283,49 +283,49 @@ namespace LanriZo.Net.Udp
         }
         public void SendData_Pro(CysabexUdpSendData Sdi)
         { 
-            CysabexUdpSendDataClass ssend=new CysabexUdpSendDataClass();
-            ssend.SendData = Sdi;
-            ssend.SendList = GetSendDataList(Sdi);
-            ssend.Id = Sdi.Id;
-            ssend.OnSendError += new CysabexUdpSendDataClass.OnSendErrorEventArgsHandler(ssend_OnSendError);
+            CysabexUdpSendDataClass sendDataClass=new CysabexUdpSendDataClass();
+            sendDataClass.SendData = Sdi;
+            sendDataClass.SendList = GetSendDataList(Sdi);
+            sendDataClass.Id = Sdi.Id;
+            sendDataClass.OnSendError += new CysabexUdpSendDataClass.OnSendErrorEventArgsHandler(sendDataClass_OnSendError);
             lock (SendDataClassList)
             {
-                SendDataClassList.Add(ssend);
+                SendDataClassList.Add(sendDataClass);
             }
-            SendData_Pro_Do(ssend);
+            SendData_Pro_Do(sendDataClass);
         }
 
-        void SendData_Pro_Do(CysabexUdpSendDataClass ssend)
+        void SendData_Pro_Do(CysabexUdpSendDataClass sendDataClass)
         {
-            if (ssend.SendList.Count == 0)//如果列表内包发送完了，则结束
+            if (sendDataClass.SendList.Count == 0)//如果列表内包发送完了，则结束
             {
                 try
                 {
-                    RemoveSendDataClassList(ssend);
-                    OnSendFinish(this, ssend.SendData);
+                    RemoveSendDataClassList(sendDataClass);
+                    OnSendFinish(this, sendDataClass.SendData);
                 }
                 catch
                 {
                 }
                 return;
             }
-            if (ssend.ErrorNum > 5)
+            if (sendDataClass.ErrorNum > 5)
             {
                 try
                 {
-                    RemoveSendDataClassList(ssend);
-                    OnSendError(this, ssend.SendData);
+                    RemoveSendDataClassList(sendDataClass);
+                    OnSendError(this, sendDataClass.SendData);
                 }
                 catch
                 {
                 }
                 return;
             }
-            ssend.ScanSend();
+            sendDataClass.ScanSend();
             try
             {
-                byte[] SendByte = ObjectConvert.ObjectToBytes(ssend.SendList[0]);
-                _UdpClient.BeginSend(SendByte, SendByte.Length, ssend.SendData.SendToIpendPoint, new AsyncCallback(SendData_Pro_Do_Callback), ssend);
+                byte[] SendByte = ObjectConvert.ObjectToBytes(sendDataClass.SendList[0]);
+                _UdpClient.BeginSend(SendByte, SendByte.Length, sendDataClass.SendData.SendToIpendPoint, new AsyncCallback(SendData_Pro_Do_Callback), sendDataClass);
             }
             catch
             {
@@ -335,7 +335,7 @@ namespace LanriZo.Net.Udp
         {
             try
             {
-                CysabexUdpSendDataClass ssend = iar.AsyncState as CysabexUdpSendDataClass;
+                CysabexUdpSendDataClass sendDataClass = iar.AsyncState as CysabexUdpSendDataClass;
                 _UdpClient.EndSend(iar);
             }
             catch
@@ -343,32 +343,32 @@ namespace LanriZo.Net.Udp
             }
         }
 
-        void ssend_OnSendError(CysabexUdpSendDataClass ssend)
+        void sendDataClass_OnSendError(CysabexUdpSendDataClass sendDataClass)
         {
-            ssend.ErrorNum++;
-            SendData_Pro_Do(ssend);
+            sendDataClass.ErrorNum++;
+            SendData_Pro_Do(sendDataClass);
         }
         CysabexUdpSendDataClass GetSendDataClassList(string id)
         {
             lock (SendDataClassList)
             {
-                foreach (CysabexUdpSendDataClass ss in SendDataClassList)
+                foreach (CysabexUdpSendDataClass sendDataClass in SendDataClassList)
                 {
-                    if (ss.Id == id)
+                    if (sendDataClass.Id == id)
                     {
-                        return ss;
+                        return sendDataClass;
                     }
                 }
 
             }
             return null;
         }
-        CysabexUdpSendDataClass RemoveSendDataClassList(CysabexUdpSendDataClass sssend)
+        CysabexUdpSendDataClass RemoveSendDataClassList(CysabexUdpSendDataClass sendDataClass)
         {
             lock (SendDataClassList)
             {
-                sssend.IsWork = false;
-                SendDataClassList.Remove(sssend);
+                sendDataClass.IsWork = false;
+                SendDataClassList.Remove(sendDataClass);
             }
             return null;
         }
@@ -417,23 +417,23 @@ namespace LanriZo.Net.Udp
                 string id = Sdi.Id;
                 for (int i = 0; i < Count; i++)
                 {
-                    ZenroTorUdpDataItemClass ss = new ZenroTorUdpDataItemClass();
-                    ss.Count = Count;
-                    ss.CountLength = CountLength;
-                    ss.Id = id;
-                    ss.Index = i;
-                    ss.Start = start;
+                    ZenroTorUdpDataItemClass dataItem = new ZenroTorUdpDataItemClass();
+                    dataItem.Count = Count;
+                    dataItem.CountLength = CountLength;
+                    dataItem.Id = id;
+                    dataItem.Index = i;
+                    dataItem.Start = start;
                     if (i == Count - 1)
                     {
-                        ss.DataByte = new byte[SendByte.Length - start];
+                        dataItem.DataByte = new byte[SendByte.Length - start];
                     }
                     else
                     {
-                        ss.DataByte = new byte[_SendDataLength];
+                        dataItem.DataByte = new byte[_SendDataLength];
                     }
-                    Array.Copy(SendByte, ss.Start, ss.DataByte, 0, ss.DataByte.Length);
-                    Plist.Enqueue(ss);
-                    start += ss.DataByte.Length;
+                    Array.Copy(SendByte, dataItem.Start, dataItem.DataByte, 0, dataItem.DataByte.Length);
+                    Plist.Enqueue(dataItem);
+                    start += dataItem.DataByte.Length;
                 }
             }
             catch
@@ -456,23 +456,23 @@ namespace LanriZo.Net.Udp
             string id = Sdi.Id;
             for (int i = 0; i < Count; i++)
             {
-                ZenroTorUdpDataItemClass ss = new ZenroTorUdpDataItemClass();
-                ss.Count = Count;
-                ss.CountLength = CountLength;
-                ss.Id = id;
-                ss.Index = i;
-                ss.Start = start;
+                ZenroTorUdpDataItemClass dataItem = new ZenroTorUdpDataItemClass();
+                dataItem.Count = Count;
+                dataItem.CountLength = CountLength;
+                dataItem.Id = id;
+                dataItem.Index = i;
+                dataItem.Start = start;
                 if (i == Count - 1)
                 {
-                    ss.DataByte = new byte[SendByte.Length - start];
+                    dataItem.DataByte = new byte[SendByte.Length - start];
                 }
                 else
                 {
-                    ss.DataByte = new byte[_SendDataLength];
+                    dataItem.DataByte = new byte[_SendDataLength];
                 }
-                Array.Copy(SendByte, ss.Start, ss.DataByte, 0, ss.DataByte.Length);
-                Plist.Add(ss);
-                start += ss.DataByte.Length;
+                Array.Copy(SendByte, dataItem.Start, dataItem.DataByte, 0, dataItem.DataByte.Length);
+                Plist.Add(dataItem);
+                start += dataItem.DataByte.Length;
             }
             return Plist;
         }
@@ -507,12 +507,12 @@ namespace LanriZo.Net.Udp
         /// <summary>
         /// 设置远程主机的IP
         /// </summary>
-        /// <param name="ssuite"></param>
-        void SetRemoteIPEndPoint(ZenroTorUdpDataItemClass ssuite)
+        /// <param name="dataItem"></param>
+        void SetRemoteIPEndPoint(ZenroTorUdpDataItemClass dataItem)
         {
             try
             {
-                string IPM = System.Text.Encoding.UTF8.GetString(ssuite.DataByte);
+                string IPM = System.Text.Encoding.UTF8.GetString(dataItem.DataByte);
                 string[] IpArr = IPM.Split(new char[1] { ':' });
                 if (IpArr.Length == 1)
                 {
@@ -532,16 +532,16 @@ namespace LanriZo.Net.Udp
         /// <param name="ipend"></param>
         public void CreateChannel(IPEndPoint ipend)
         { 
-            ZenroTorUdpDataItemClass Sitem=new ZenroTorUdpDataItemClass();
-            Sitem.Id=Guid.NewGuid().ToString("N");
-            Sitem.DataType = 2;
-            Sitem.DataByte = new byte[1];
-            byte[] send=ObjectConvert.ObjectToBytes(Sitem);
+            ZenroTorUdpDataItemClass dataItem=new ZenroTorUdpDataItemClass();
+            dataItem.Id=Guid.NewGuid().ToString("N");
+            dataItem.DataType = 2;
+            dataItem.DataByte = new byte[1];
+            byte[] send=ObjectConvert.ObjectToBytes(dataItem);
             int num = 0;
             object[] obj = new object[4];
             obj[0] = num;
             obj[1] = send;
-            obj[2] = Sitem;
+            obj[2] = dataItem;
             obj[3] = ipend;
             CreateChannel_Send(obj);
         }
@@ -554,7 +554,7 @@ namespace LanriZo.Net.Udp
                 num++;
                 obj[0] = num;
                 byte[] send = obj[1] as byte[];
-                ZenroTorUdpDataItemClass Sitem = (ZenroTorUdpDataItemClass)obj[2];
+                ZenroTorUdpDataItemClass dataItem = (ZenroTorUdpDataItemClass)obj[2];
                 IPEndPoint ipend = obj[3] as IPEndPoint;
                 if(num>20)
                 {
@@ -575,12 +575,12 @@ namespace LanriZo.Net.Udp
             {
                 object[] obj = iar.AsyncState as object[];
                 _UdpClient.EndSend(iar);
-                ZenroTorUdpDataItemClass Sitem = (ZenroTorUdpDataItemClass)obj[2];
+                ZenroTorUdpDataItemClass dataItem = (ZenroTorUdpDataItemClass)obj[2];
                 IPEndPoint ipend = obj[3] as IPEndPoint;
                 for (int i = 0; i < 5; i++)
                 {
                     Thread.Sleep(100);
-                    if (GetCreateChannelList(Sitem.Id))
+                    if (GetCreateChannelList(dataItem.Id))
                     {
                         OnCreateChannel(ipend,true);
                         return;
@@ -595,11 +595,11 @@ namespace LanriZo.Net.Udp
         /// <summary>
         /// 记录通道创建的回执
         /// </summary>
-        void CreateChannel_Recall(ZenroTorUdpDataItemClass ssic)
+        void CreateChannel_Recall(ZenroTorUdpDataItemClass dataItem)
         {
             lock (CreateChannelList)
             {
-                CreateChannelList.Add(ssic);
+                CreateChannelList.Add(dataItem);
             }
         }
 
@@ -607,11 +607,11 @@ namespace LanriZo.Net.Udp
         {
             lock (CreateChannelList)
             {
-                foreach (ZenroTorUdpDataItemClass ss in CreateChannelList)
+                foreach (ZenroTorUdpDataItemClass dataItem in CreateChannelList)
                 {
-                    if (ss.Id == id)
+                    if (dataItem.Id == id)
                     {
-                        CreateChannelList.Remove(ss);
+                        CreateChannelList.Remove(dataItem);
                         return true;
                     }
                 }
@@ -619,14 +619,14 @@ namespace LanriZo.Net.Udp
             return false;
         }
 
-        void CreateChannel_Call(ZenroTorUdpDataItemClass ssic, IPEndPoint ipend)
+        void CreateChannel_Call(ZenroTorUdpDataItemClass request, IPEndPoint ipend)
         {
             try
             {
-                ZenroTorUdpDataItemClass Sitem = new ZenroTorUdpDataItemClass();
-                Sitem.Id = ssic.Id;
-                Sitem.DataType = 4;
-                byte[] send = ObjectConvert.ObjectToBytes(Sitem);
+                ZenroTorUdpDataItemClass reply = new ZenroTorUdpDataItemClass();
+                reply.Id = request.Id;
+                reply.DataType = 4;
+                byte[] send = ObjectConvert.ObjectToBytes(reply);
                 _UdpClient.BeginSend(send, send.Length, ipend, new AsyncCallback(CreateChannel_Call_Callback), null);
             }
             catch
@@ -662,32 +662,32 @@ namespace LanriZo.Net.Udp
             try
             {
                 IPEndPoint ipend = null;
-                byte[] SRecob = _UdpClient.EndReceive(iar, ref ipend);
-                object obj = ObjectConvert.BytesToObject(SRecob, typeof(ZenroTorUdpDataItemClass));
+                byte[] recvBytes = _UdpClient.EndReceive(iar, ref ipend);
+                object obj = ObjectConvert.BytesToObject(recvBytes, typeof(ZenroTorUdpDataItemClass));
                 if (obj is ZenroTorUdpDataItemClass)
                 {
-                    ZenroTorUdpDataItemClass ss = (ZenroTorUdpDataItemClass)obj;
-                    switch(ss.DataType)
+                    ZenroTorUdpDataItemClass dataItem = (ZenroTorUdpDataItemClass)obj;
+                    switch(dataItem.DataType)
                     {
                         case 0:
-                            AddRecvData(ss, ipend);
-                            ZenroTorUdpDataItemClass ssi=new ZenroTorUdpDataItemClass();
-                            ssi.Id = ss.Id;
-                            ssi.Index = ss.Index;
-                            ssi.DataType = 1;
-                            SendData_ReCall(ssi, ipend);
+                            AddRecvData(dataItem, ipend);
+                            ZenroTorUdpDataItemClass recallItem=new ZenroTorUdpDataItemClass();
+                            recallItem.Id = dataItem.Id;
+                            recallItem.Index = dataItem.Index;
+                            recallItem.DataType = 1;
+                            SendData_ReCall(recallItem, ipend);
                             break;
                         case 1:
-                            AddReCallList(ss);
+                            AddReCallList(dataItem);
                             break;
                         case 2:
-                            CreateChannel_Call(ss, ipend);
+                            CreateChannel_Call(dataItem, ipend);
                             break;
                         case 3:
-                            SetRemoteIPEndPoint(ss);
+                            SetRemoteIPEndPoint(dataItem);
                             break;
                         case 4:
-                            CreateChannel_Recall(ss);
+                            CreateChannel_Recall(dataItem);
                             break;
                         default:
                             break;
@@ -710,20 +710,20 @@ namespace LanriZo.Net.Udp
         /// <summary>
         /// 添加发送过来的个数据
         /// </summary>
-        void AddRecvData(ZenroTorUdpDataItemClass ssuite, IPEndPoint ipend)
+        void AddRecvData(ZenroTorUdpDataItemClass dataItem, IPEndPoint ipend)
         {
             try
             {
-                ZenroTorUdpDataClass ssdata = GetDataClass(ssuite.Id);
-                if (ssdata == null)//如果本地不存在，则创建一个
+                ZenroTorUdpDataClass dataClass = GetDataClass(dataItem.Id);
+                if (dataClass == null)//如果本地不存在，则创建一个
                 {
-                    ssdata = new ZenroTorUdpDataClass();
-                    ssdata.Id = ssuite.Id;
-                    ssdata.FormIPEndPoint = ipend;
-                    RecvDataList.Add(ssdata);
-                    ssdata.OnFinish += new ZenroTorUdpDataClass.OnFinishEventArgsHandler(SData_OnFinish);
+                    dataClass = new ZenroTorUdpDataClass();
+                    dataClass.Id = dataItem.Id;
+                    dataClass.FormIPEndPoint = ipend;
+                    RecvDataList.Add(dataClass);
+                    dataClass.OnFinish += new ZenroTorUdpDataClass.OnFinishEventArgsHandler(dataClass_OnFinish);
                 }
-                ssdata.AddDataItem(ssuite);
+                dataClass.AddDataItem(dataItem);
             }
             catch
             {
@@ -733,20 +733,20 @@ namespace LanriZo.Net.Udp
         /// <summary>
         /// 处理收到的接收确认
         /// </summary>
-        void AddReCallList(ZenroTorUdpDataItemClass ssic)
+        void AddReCallList(ZenroTorUdpDataItemClass dataItem)
         {
 
-            CysabexUdpSendDataClass ssend = GetSendDataClassList(ssic.Id);
-            if(ssend==null)
+            CysabexUdpSendDataClass sendDataClass = GetSendDataClassList(dataItem.Id);
+            if(sendDataClass==null)
             {
                 lock (ReCallDataList)
                 {
-                    ReCallDataList.Add(ssic);
+                    ReCallDataList.Add(dataItem);
                 }
                 return;
             }
-            ssend.RemoveItem(ssic.Index);
-            SendData_Pro_Do(ssend);
+            sendDataClass.RemoveItem(dataItem.Index);
+            SendData_Pro_Do(sendDataClass);
         }
 
         /// <summary>
@@ -761,13 +761,13 @@ namespace LanriZo.Net.Udp
             {
                 lock (ReCallDataList)
                 {
-                    foreach (ZenroTorUdpDataItemClass ss in ReCallDataList)
+                    foreach (ZenroTorUdpDataItemClass dataItem in ReCallDataList)
                     {
-                        if (ss.Id == id)
+                        if (dataItem.Id == id)
                         {
-                            if (ss.Index == index)
+                            if (dataItem.Index == index)
                             {
-                                ReCallDataList.Remove(ss);
+                                ReCallDataList.Remove(dataItem);
                                 return true;
                             }
                         }
@@ -784,11 +784,11 @@ namespace LanriZo.Net.Udp
         /// <returns></returns>
         ZenroTorUdpDataClass GetDataClass(string id)
         {
-            foreach (ZenroTorUdpDataClass ss in RecvDataList)
+            foreach (ZenroTorUdpDataClass dataClass in RecvDataList)
             {
-                if (ss.Id == id)
+                if (dataClass.Id == id)
                 {
-                    return ss;
+                    return dataClass;
                 }
             }
             return null;
@@ -797,7 +797,7 @@ namespace LanriZo.Net.Udp
         /// 当包接受完成后
         /// </summary>
         /// <param name="sender"></param>
-        private void SData_OnFinish(ZenroTorUdpDataClass sender)
+        private void dataClass_OnFinish(ZenroTorUdpDataClass sender)
         {
             RecvDataList.Remove(sender);
             try

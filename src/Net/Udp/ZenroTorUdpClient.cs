@@ -129,9 +129,9 @@ namespace LanriZo.Net.Udp
         public ZenroTorUdpClient()
         {
             //注册
-            OnRecvDataEventArgs += new OnRecvDataEventArgsHandler(ZenroTorUdpClass_OnRecvData);
-            OnSendErrorEventArgs += new OnSendErrorEventArgsHandler(ZenroTorUdpClass_OnSendError);
-            OnSendFinishEventArgs += new OnSendFinishEventArgsHandler(ZenroTorUdpClass_OnSendFinish);
+            OnRecvDataEventArgs += new OnRecvDataEventArgsHandler(ZenroTorUdpClient_OnRecvData);
+            OnSendErrorEventArgs += new OnSendErrorEventArgsHandler(ZenroTorUdpClient_OnSendError);
+            OnSendFinishEventArgs += new OnSendFinishEventArgsHandler(ZenroTorUdpClient_OnSendFinish);
             OnReceiveErrorEventArgs += new OnReceiveErrorEventArgsHandler(ZenroTorUdpClient_OnReceiveError);
             OpenPort();
 
@@ -143,23 +143,23 @@ namespace LanriZo.Net.Udp
         public ZenroTorUdpClient(int port)
         {
             //注册
-            OnRecvDataEventArgs += new OnRecvDataEventArgsHandler(ZenroTorUdpClass_OnRecvData);
-            OnSendErrorEventArgs += new OnSendErrorEventArgsHandler(ZenroTorUdpClass_OnSendError);
-            OnSendFinishEventArgs += new OnSendFinishEventArgsHandler(ZenroTorUdpClass_OnSendFinish);
+            OnRecvDataEventArgs += new OnRecvDataEventArgsHandler(ZenroTorUdpClient_OnRecvData);
+            OnSendErrorEventArgs += new OnSendErrorEventArgsHandler(ZenroTorUdpClient_OnSendError);
+            OnSendFinishEventArgs += new OnSendFinishEventArgsHandler(ZenroTorUdpClient_OnSendFinish);
             OnReceiveErrorEventArgs += new OnReceiveErrorEventArgsHandler(ZenroTorUdpClient_OnReceiveError);
             OpenPort(port);
         }
 
-        void ZenroTorUdpClass_OnRecvData(object sender, ZenroTorUdpDataClass Sdata)
+        void ZenroTorUdpClient_OnRecvData(object sender, ZenroTorUdpDataClass Sdata)
         {
 
         }
 
-        void ZenroTorUdpClass_OnSendError(object sender, CysabexUdpSendData Senddata)
+        void ZenroTorUdpClient_OnSendError(object sender, CysabexUdpSendData Senddata)
         {
         }
 
-        void ZenroTorUdpClass_OnSendFinish(object sender, CysabexUdpSendData Senddata)
+        void ZenroTorUdpClient_OnSendFinish(object sender, CysabexUdpSendData Senddata)
         {
         }
 
@@ -203,10 +203,10 @@ namespace LanriZo.Net.Udp
         /// <returns>是否成功创建</returns>
         public bool CreateChannel(string ip, int port)
         {
-            IPAddress Temp_ip = null;
+            IPAddress address = null;
             try
             {
-                Temp_ip = IPAddress.Parse(ip);
+                address = IPAddress.Parse(ip);
 
             }
             catch
@@ -216,14 +216,14 @@ namespace LanriZo.Net.Udp
 
             _UdpClient.Client.ReceiveTimeout = 500;
 
-            IPEndPoint Templep = new IPEndPoint(Temp_ip, port);
+            IPEndPoint remoteEnd = new IPEndPoint(address, port);
             byte[] sendbyte = new byte[1];
             for (int i = 0; i < 30; i++)
             {
                 try
                 {
-                    _UdpClient.Send(sendbyte, sendbyte.Length, Templep);
-                    _UdpClient.Receive(ref Templep);
+                    _UdpClient.Send(sendbyte, sendbyte.Length, remoteEnd);
+                    _UdpClient.Receive(ref remoteEnd);
                     _UdpClient.Client.ReceiveTimeout = 0;
                     return true;
                 }
@@ -284,8 +284,8 @@ namespace LanriZo.Net.Udp
                         if (ipend.Equals(OkayFrom)) OkayEvent.Set();
                         continue;
                     }
-                    object StudiaUdpItem = ObjectConvert.BytesToObject(temp_bytes, typeof(ZenroTorUdpDataItemClass));//转换为StudiaUdp格式
-                    if (!(StudiaUdpItem is ZenroTorUdpDataItemClass))
+                    object recvItem = ObjectConvert.BytesToObject(temp_bytes, typeof(ZenroTorUdpDataItemClass));//转换为StudiaUdp格式
+                    if (!(recvItem is ZenroTorUdpDataItemClass))
                     {
                         ////数据格式不对
                         Exception ee = new Exception("Net Data Is Error!");
@@ -294,7 +294,7 @@ namespace LanriZo.Net.Udp
                     }
                     //发送到达提示
                     _UdpClient.Send(okaybyte, okaybyte.Length, ipend);
-                    ZenroTorUdpDataItemClass dataItem = (ZenroTorUdpDataItemClass)StudiaUdpItem;
+                    ZenroTorUdpDataItemClass dataItem = (ZenroTorUdpDataItemClass)recvItem;
                     AddRecvData(dataItem, ipend);//加入队列数据库
                 }
                 catch (Exception ex)
@@ -308,20 +308,20 @@ namespace LanriZo.Net.Udp
         /// <summary>
         /// 加入接收的队列
         /// </summary>
-        /// <param name="ssuite"></param>
+        /// <param name="dataItem"></param>
         /// <param name="ipend"></param>
-        private void AddRecvData(ZenroTorUdpDataItemClass ssuite, IPEndPoint ipend)
+        private void AddRecvData(ZenroTorUdpDataItemClass dataItem, IPEndPoint ipend)
         {
-            ZenroTorUdpDataClass dataClass = GetDataClass(ssuite.Id);
+            ZenroTorUdpDataClass dataClass = GetDataClass(dataItem.Id);
             if (dataClass == null)
             {
                 dataClass = new ZenroTorUdpDataClass();
-                dataClass.Id = ssuite.Id;
+                dataClass.Id = dataItem.Id;
                 dataClass.FormIPEndPoint = ipend;
                 RecvDataList.Add(dataClass);
-                dataClass.OnFinish += new ZenroTorUdpDataClass.OnFinishEventArgsHandler(SData_OnFinish);
+                dataClass.OnFinish += new ZenroTorUdpDataClass.OnFinishEventArgsHandler(dataClass_OnFinish);
             }
-            dataClass.AddDataItem(ssuite);
+            dataClass.AddDataItem(dataItem);
         }
         /// <summary>
         /// 获取指定的数据结构
@@ -330,16 +330,16 @@ namespace LanriZo.Net.Udp
         /// <returns></returns>
         private ZenroTorUdpDataClass GetDataClass(string id)
         {
-            foreach (ZenroTorUdpDataClass Temp in RecvDataList)
+            foreach (ZenroTorUdpDataClass dataClass in RecvDataList)
             {
-                if (Temp.Id == id)
+                if (dataClass.Id == id)
                 {
-                    return Temp;
+                    return dataClass;
                 }
             }
             return null;
         }
-        void SData_OnFinish(ZenroTorUdpDataClass sender)
+        void dataClass_OnFinish(ZenroTorUdpDataClass sender)
         {
             RecvDataList.Remove(sender);
             try
