@@ -7,7 +7,7 @@ namespace LanriZo.Sound
     public class CysabexSoundInput
     {
         WaveFormat fmt;
-        FifoStream sundstream;          //实体化声音数据流
+        FifoStream soundstream;         //实体化声音数据流
         WaveOutPlayer outplay;          //输出声音设备
         byte[] m_PlayBuffer;
         int OutLength = 3072;
@@ -21,14 +21,13 @@ namespace LanriZo.Sound
                 OutLength = outLength;              //设置声音数据缓冲区大小
                 Timeouts = timeouts;                //设置缓冲区超时时长
 
-                fmt = new WaveFormat(((int)second), (int)bits, (int)chanels);
+                fmt = new WaveFormat((int)second, (int)bits, (int)chanels);
 
-                fmt.nChannels = (short)((int)chanels);
-                fmt.wBitsPerSample = (short)((int)bits);
+                fmt.nChannels = (short)chanels;
+                fmt.wBitsPerSample = (short)bits;
                 fmt.nSamplesPerSec = (int)second;
 
-                // 1 marks uncompressed PCM, which the formulas below assume.
-                fmt.wFormatTag = 1;
+                fmt.wFormatTag = (short)WaveFormats.Pcm;
                 // Bytes per sample frame, e.g. 2 channels at 16 bits give 2 * 2 = 4; at 44100 Hz
                 // the next line gives 176400 bytes per second.
                 fmt.nBlockAlign = (short)(fmt.nChannels * (fmt.wBitsPerSample / 8));
@@ -37,8 +36,8 @@ namespace LanriZo.Sound
                 //每次启动都先结束声音，再继续运行
                 Stop();
                 //实体化声音数据流
-                sundstream = new FifoStream();
-                sundstream.Flush();
+                soundstream = new FifoStream();
+                soundstream.Flush();
                 //实体化声音输出设备
                 outplay = new WaveOutPlayer(-1, fmt, OutLength, Timeouts, Filler);
 
@@ -58,7 +57,7 @@ namespace LanriZo.Sound
         {
             try
             {
-                sundstream.Write(playbyte, 0, playbyte.Length);
+                soundstream.Write(playbyte, 0, playbyte.Length);
             }
             catch
             {
@@ -80,9 +79,9 @@ namespace LanriZo.Sound
                 }
                 // Only a full block is read, so a short tail stays queued until more data arrives
                 // and the device gets silence meanwhile.
-                if (sundstream.Length >= size)
+                if (soundstream.Length >= size)
                 {
-                    sundstream.Read(m_PlayBuffer, 0, size);
+                    soundstream.Read(m_PlayBuffer, 0, size);
                 }
                 else
                 {
@@ -111,10 +110,10 @@ namespace LanriZo.Sound
 
             try
             {
-                if (sundstream != null)
+                if (soundstream != null)
                 {
-                    sundstream.Close();
-                    sundstream.Dispose();
+                    soundstream.Close();
+                    soundstream.Dispose();
                 }
                 if (outplay != null)
                 {
@@ -127,7 +126,7 @@ namespace LanriZo.Sound
             // Fields are cleared even if disposing throws; later Play calls then fail inside their
             // catch and the data is dropped.
             outplay = null;
-            sundstream = null;
+            soundstream = null;
 
         }
 

@@ -47,10 +47,10 @@ namespace LanriZo.Sound
                     , (int)bits
                     , (int)chanels);
 
-                fmt.nChannels = (short)(int)chanels;
-                fmt.wBitsPerSample = (short)(int)bits;
+                fmt.nChannels = (short)chanels;
+                fmt.wBitsPerSample = (short)bits;
                 fmt.nSamplesPerSec = (int)second;
-                fmt.wFormatTag = 1;
+                fmt.wFormatTag = (short)WaveFormats.Pcm;
                 fmt.nBlockAlign = (short)(fmt.nChannels * (fmt.wBitsPerSample / 8));
                 fmt.nAvgBytesPerSec = fmt.nBlockAlign * fmt.nSamplesPerSec;
             }
