@@ -123,8 +123,7 @@ namespace LanriZo
         {
             // Rows are deleted from a copy, so the caller's table is not changed; the return code
             // of each delete is dropped.
-            DataTable Dt = new DataTable();
-            Dt = Dt1.Copy();
+            DataTable Dt = Dt1.Copy();
             for (int i = 0; i < Dt.Rows.Count; i++)
             {
                 DelDb(Dt.Rows[i], TabName, GJText);
@@ -182,8 +181,7 @@ namespace LanriZo
         {
             // Inserts run on a copy of the table, row by row; failures return codes that are
             // ignored here.
-            DataTable Dt = new DataTable();
-            Dt = Dt1.Copy();
+            DataTable Dt = Dt1.Copy();
             for (int i = 0; i < Dt.Rows.Count; i++)
             {
                 InsDb(Dt.Rows[i],TabName, PCS);
@@ -261,8 +259,7 @@ namespace LanriZo
         /// <param name="GJText"></param> 
         public void XUpDataDB(DataTable Dt1, string TabName, string GJText)
         {
-            DataTable Dt = new DataTable();
-            Dt = Dt1.Copy();
+            DataTable Dt = Dt1.Copy();
             for (int i = 0; i < Dt.Rows.Count; i++)
             {
                 UpDataDB(Dt.Rows[i], TabName, GJText);
