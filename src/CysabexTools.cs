@@ -248,7 +248,7 @@ namespace LanriZo
                     Encoding gb2312 = Encoding.GetEncoding("gb2312");
                     byte[] unicode = Encoding.Unicode.GetBytes(OneIndexTxt);
                     byte[] gbbytes = Encoding.Convert(Encoding.Unicode, gb2312, unicode);
-                    return GetX(Convert.ToInt32(string.Format("{0:D2}", Convert.ToInt16(gbbytes[0]) - 160) + string.Format("{0:D2}", Convert.ToInt16(gbbytes[1]) - 160)));
+                    return GetPinyinInitial(Convert.ToInt32(string.Format("{0:D2}", Convert.ToInt16(gbbytes[0]) - 160) + string.Format("{0:D2}", Convert.ToInt16(gbbytes[1]) - 160)));
                 }
             }
             catch
@@ -256,7 +256,7 @@ namespace LanriZo
                 return null;
             }
         }
-        private static string GetX(int GBCode)
+        private static string GetPinyinInitial(int GBCode)
         {
             try
             {

@@ -352,7 +352,7 @@ namespace LanriZo
             {
                 return "1";
             }
-            return "0"; ;
+            return "0";
         }
     }
 }
