@@ -93,7 +93,7 @@ namespace LanriZo.Data
         /// <param name="SqlCmdText">SQL语句</param>
         public DataTable DTList(string SqlCmdText)
         {
-            DataTable ds = null;
+            DataTable dt = null;
             OleDbConnection SqlConn = null;
             OleDbDataAdapter sda = null;
             Exception er = null;
@@ -101,12 +101,12 @@ namespace LanriZo.Data
             {
                 SqlConn = new OleDbConnection(this.SqlConnStr);
                 sda = new OleDbDataAdapter(SqlCmdText,SqlConn);
-                ds = new DataTable();
-                sda.Fill(ds);
+                dt = new DataTable();
+                sda.Fill(dt);
             }
             catch(Exception e)
             {
-                ds = null;
+                dt = null;
                 er = e;
             }
             finally
@@ -137,7 +137,7 @@ namespace LanriZo.Data
             {
                 throw er;
             }
-            return ds;
+            return dt;
         }
         #endregion
         #region 得到DataTable结果集
@@ -149,7 +149,7 @@ namespace LanriZo.Data
         /// <param name="Values">参数的值</param>
         public DataTable DTList(string SqlCmdText,string[] Items,object[] Values)
         {
-            DataTable ds = null;
+            DataTable dt = null;
             OleDbConnection SqlConn = null;
             OleDbDataAdapter sda = null;
             Exception er = null;
@@ -161,12 +161,12 @@ namespace LanriZo.Data
                 {
                     sda.SelectCommand.Parameters.AddWithValue("@" + Items[i],Values[i]); 
                 }
-                ds = new DataTable();
-                sda.Fill(ds);
+                dt = new DataTable();
+                sda.Fill(dt);
             }
             catch(Exception e)
             {
-                ds = null;
+                dt = null;
                 er = e;
             }
             finally
@@ -197,7 +197,7 @@ namespace LanriZo.Data
             {
                 throw er;
             }
-            return ds;
+            return dt;
         }
         #endregion
         #region 得到DataTable结果集
@@ -209,7 +209,7 @@ namespace LanriZo.Data
         /// <param name="MaxNum">每次结果行数</param>
         public DataTable DTList(string SqlCmdText,int StartNum,int MaxNum)
         {
-            DataTable ds = null;
+            DataTable dt = null;
             OleDbConnection SqlConn = null;
             OleDbDataAdapter sda = null;
             Exception er = null;
@@ -217,12 +217,12 @@ namespace LanriZo.Data
             {
                 SqlConn = new OleDbConnection(this.SqlConnStr);
                 sda = new OleDbDataAdapter(SqlCmdText,SqlConn);
-                ds = new DataTable();
-                sda.Fill(StartNum,MaxNum,new DataTable[]{ds});
+                dt = new DataTable();
+                sda.Fill(StartNum, MaxNum, dt);
             }
             catch(Exception e)
             {
-                ds = null;
+                dt = null;
                 er = e;
             }
             finally
@@ -253,7 +253,7 @@ namespace LanriZo.Data
             {
                 throw er;
             }
-            return ds;
+            return dt;
         }
         #endregion
         #region 得到结果集行数
